@@ -4,7 +4,8 @@ namespace ChamberMod.Skills
     // re-arm when the enemy leaves. Enemy detection is an input, events go out.
     public sealed class TrapLogic
     {
-        public enum Phase { Arming, Armed, Acquiring, Rearming, Done }
+        // Deploying is the view's name for a fresh trap's Arming: it spins there until armed.
+        public enum Phase { Arming, Armed, Acquiring, Rearming, Done, Deploying = Arming }
 
         private float _timer;
         public Phase Current { get; private set; } = Phase.Arming;

@@ -1,0 +1,132 @@
+// The start: plays the loader's and the game's part for one short session with the plugin. Every
+// call here is the stand-in host's (stubs/): a player's keys and console, and one other plugin's
+// item. The plugin's own code does the rest.
+using System;
+using System.Collections;
+using System.IO;
+using RoR2;
+using RoR2.ContentManagement;
+using UnityEngine;
+
+namespace ChamberExample
+{
+    public static class Program
+    {
+        // The loader loads the plugins beside this program, the game loads and a run starts with
+        // Chamber; the tests start their world the same way.
+        public static CharacterMaster StartSession(string pluginFolder)
+        {
+            string game = Path.Combine(pluginFolder, "game");
+            if (Environment.GetEnvironmentVariable("WINMM_OUT") == null)
+                Environment.SetEnvironmentVariable("WINMM_OUT", Path.Combine(game, "audio"));
+            Directory.CreateDirectory(Environment.GetEnvironmentVariable("WINMM_OUT"));
+            Screen.SetResolution(1920, 1080, true);
+
+            BepInEx.Bootstrap.Chainloader.Start(game, pluginFolder);
+            ContentManager.collectContentPackProviders += add => add(new DeadeyeContent());
+            GameHost.LoadGame();
+
+            CharacterMaster player = GameHost.StartRun("ChamberBody");
+            EngineLoop.RunFrames(2);
+            return player;
+        }
+
+        private static void Main()
+        {
+            CharacterMaster player = StartSession(AppContext.BaseDirectory);
+            CharacterBody body = player.GetBody();
+            ItemIndex deadeye = ItemCatalog.FindItemIndex("Deadeye");
+            Say($"run started: {body.name}, Deadeye x{player.inventory.GetItemCount(deadeye)}");
+            player.inventory.GiveItemPermanent(deadeye, -1);
+            Say($"after a negative grant: Deadeye x{player.inventory.GetItemCount(deadeye)}");
+
+            CharacterBody monster = GameHost.SpawnMonster("Lemurian", new Vector3(0f, 0f, 15f));
+            GameHost.SpawnMonster("Lemurian", new Vector3(6f, 0f, 30f));
+            var input = body.inputBank;
+
+            Say("Headhunter at the monster");
+            Aim(input, monster.corePosition);
+            Press(ref input.skill1, input, 20);
+            Say($"monster health {monster.healthComponent.health:F0}/{monster.healthComponent.fullHealth:F0}");
+
+            Say("Trademark at the sky (no ground in range)");
+            input.aimDirection = Vector3.up;
+            Press(ref input.skill2, input, 10);
+            Say("Trademark at the ground before the monster");
+            Aim(input, new Vector3(0f, 0f, 12f));
+            Press(ref input.skill2, input, 30);
+            EngineLoop.RunFrames(60 * 4);
+            Say($"monster health {monster.healthComponent.health:F0}, slowed {monster.HasBuff(RoR2Content.Buffs.Slow80)}");
+
+            Say("Rendezvous: anchor, then teleport");
+            Aim(input, new Vector3(-8f, 0f, 6f));
+            Press(ref input.skill3, input, 10);
+            EngineLoop.RunFrames(30);
+            Press(ref input.skill3, input, 10);
+            EngineLoop.RunFrames(90);
+            Say($"body at {body.transform.position}, barrier {body.healthComponent.barrier:F1}");
+
+            Say("Tour De Force: equip, scope, shots");
+            Press(ref input.skill4, input, 10);
+            Press(ref input.skill4, input, 10);
+            for (int i = 0; i < 5 && monster; i++)
+            {
+                Aim(input, monster.corePosition + Vector3.up * 0.6f);
+                Press(ref input.skill1, input, 40);
+            }
+            EngineLoop.RunFrames(60 * 11);
+
+            Say("console: chamber_cam side, chamber_cam_dist 5");
+            RoR2.Console.instance.SubmitCmd(null, "chamber_cam side");
+            RoR2.Console.instance.SubmitCmd(null, "chamber_cam_dist 5");
+            EngineLoop.RunFrames(10);
+            Say($"camera at {Camera.main.transform.position}, survivor at {body.transform.position}");
+        }
+
+        public static void Aim(InputBankTest input, Vector3 at)
+        {
+            input.aimDirection = at - input.aimOrigin;
+        }
+
+        public static void Press(ref InputBankTest.ButtonState key, InputBankTest input, int frames)
+        {
+            key.PushState(true);
+            EngineLoop.RunFrames(frames / 2);
+            key.PushState(false);
+            EngineLoop.RunFrames(frames - frames / 2);
+        }
+
+        private static void Say(string line) => Debug.Log("[example] " + line);
+    }
+
+    // The item "Deadeye" belongs to another plugin, which adds it with its own content pack.
+    public sealed class DeadeyeContent : IContentPackProvider
+    {
+        private readonly ContentPack pack = new ContentPack();
+        public string identifier => "example.deadeye";
+
+        public IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args)
+        {
+            var item = ScriptableObject.CreateInstance<ItemDef>();
+            item.name = "Deadeye";
+            item.nameToken = "ITEM_DEADEYE_NAME";
+            item.tier = ItemTier.Tier3;
+            pack.itemDefs.Add(new[] { item });
+            args.ReportProgress(1f);
+            yield break;
+        }
+
+        public IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args)
+        {
+            ContentPack.Copy(pack, args.output);
+            args.ReportProgress(1f);
+            yield break;
+        }
+
+        public IEnumerator FinalizeAsync(FinalizeAsyncArgs args)
+        {
+            args.ReportProgress(1f);
+            yield break;
+        }
+    }
+}
