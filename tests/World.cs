@@ -10,7 +10,7 @@ namespace ChamberMod.Tests
 {
     // The plugin's statics and patches are process-wide, so every test shares one world, started
     // the way the example starts it, with the user's optional files written beforehand.
-    public sealed class World : ILogListener
+    public sealed partial class World : ILogListener
     {
         public static readonly string Plugins = AppContext.BaseDirectory;
         public readonly List<string> Lines = new List<string>();
@@ -19,6 +19,9 @@ namespace ChamberMod.Tests
         public World()
         {
             BepInEx.Logging.Logger.Listeners.Add(this);
+            WriteBundleFiles(Plugins);
+            WriteSoundFiles(Plugins);
+            WriteImageFiles(Plugins);
             Player = ChamberExample.Program.StartSession(Plugins);
         }
 
@@ -34,7 +37,10 @@ namespace ChamberMod.Tests
             lock (Lines) return Lines.Exists(l => l.Contains(part) && (level == null || l.StartsWith(level)));
         }
 
-        public void Dispose() { }
+        // The user's optional files beside the plugin, written by the tests that need them.
+        static partial void WriteBundleFiles(string folder);
+        static partial void WriteSoundFiles(string folder);
+        static partial void WriteImageFiles(string folder);
     }
 
     [CollectionDefinition("world")]
