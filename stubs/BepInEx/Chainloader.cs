@@ -1,4 +1,4 @@
-// Stand-in for the loader's chainloader (BepInEx.Bootstrap): sets the folders, prints the log on the console, loads plugin DLLs and starts each plugin.
+// Stand-in for the loader's chainloader (BepInEx.Bootstrap): sets the folders, takes in the engine's log and prints the whole log on the console, loads plugin DLLs and starts each plugin.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +23,9 @@ namespace BepInEx.Bootstrap
             Directory.CreateDirectory(Paths.CachePath);
             lock (Logging.Logger.Listeners)
                 Logging.Logger.Listeners.Add(new ConsoleListener());
+            var unity = new ManualLogSource("Unity Log");
+            Application.logMessageReceived += (text, stack, type) => unity.Log(
+                type == LogType.Log ? LogLevel.Info : type == LogType.Warning ? LogLevel.Warning : LogLevel.Error, text);
             var log = new ManualLogSource("BepInEx");
             log.LogMessage("Chainloader started in " + Paths.GameRootPath);
 

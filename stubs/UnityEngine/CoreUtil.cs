@@ -1,5 +1,5 @@
 // Stand-in for the engine's Debug, Application, Random, Event/EventType, JsonUtility and script attributes
-// (UnityEngine): logs go to the console and Application.logMessageReceived; JSON through Newtonsoft.Json.
+// (UnityEngine): logs go to Application.logMessageReceived; JSON through Newtonsoft.Json.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -24,9 +24,7 @@ namespace UnityEngine
     {
         private static void Write(LogType type, object message)
         {
-            string text = message?.ToString() ?? "Null";
-            Console.WriteLine(text);
-            Application.Raise(text, type);
+            Application.Raise(message?.ToString() ?? "Null", type);
         }
 
         public static void Log(object message) => Write(LogType.Log, message);
