@@ -153,10 +153,21 @@ namespace RoR2
         public void Apply(GameObject modelObject)
         {
             if (!modelObject || !skinDefParams) return;
-            foreach (CharacterModel.RendererInfo info in skinDefParams.rendererInfos)
-                if (info.renderer && info.defaultMaterial) info.renderer.sharedMaterial = info.defaultMaterial;
+            // Each renderer is taken at its path under rootObject, so an instance of the model gets its own.
+            var infos = (CharacterModel.RendererInfo[])skinDefParams.rendererInfos.Clone();
+            for (int i = 0; i < infos.Length; i++)
+            {
+                Renderer r = infos[i].renderer;
+                if (r && rootObject && r.transform.IsChildOf(rootObject.transform))
+                {
+                    string path = "";
+                    for (Transform t = r.transform; t != rootObject.transform; t = t.parent) path = t.name + "/" + path;
+                    infos[i].renderer = modelObject.transform.Find(path)?.GetComponent(r.GetType()) as Renderer;
+                }
+                if (infos[i].renderer && infos[i].defaultMaterial) infos[i].renderer.sharedMaterial = infos[i].defaultMaterial;
+            }
             CharacterModel model = modelObject.GetComponent<CharacterModel>();
-            if (model) model.baseRendererInfos = skinDefParams.rendererInfos;
+            if (model) model.baseRendererInfos = infos;
         }
     }
 
