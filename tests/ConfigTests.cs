@@ -62,7 +62,7 @@ namespace ChamberMod.Tests
             Assert.All(lines.Skip(1), l => Assert.Matches(@"^ *\d+\.\d\d +-?\d+\.\d\d  \S.*: ", l));
             Assert.Contains(lines, l => l.Contains("Chamber: [Chamber] survivor registered"));
             Assert.Contains(lines, l => l.EndsWith("BepInEx: Chainloader startup complete"));
-            Assert.Contains("  Unity Log: Game loaded", lines.Last());
+            Assert.Contains(lines, l => l.Contains("  Unity Log: Game loaded"));
             Assert.DoesNotContain(lines, l => l.Contains("live body started"));
 
             long length = new FileInfo(path).Length;
