@@ -41,7 +41,7 @@ namespace ChamberExample
             Say($"after a negative grant: Deadeye x{player.inventory.GetItemCount(deadeye)}");
 
             CharacterBody monster = GameHost.SpawnMonster("Lemurian", new Vector3(0f, 0f, 15f));
-            GameHost.SpawnMonster("Lemurian", new Vector3(6f, 0f, 30f));
+            CharacterBody other = GameHost.SpawnMonster("Lemurian", new Vector3(6f, 0f, 30f));
             var input = body.inputBank;
 
             Say("Headhunter at the monster");
@@ -52,12 +52,16 @@ namespace ChamberExample
             Say("Trademark at the sky (no ground in range)");
             input.aimDirection = Vector3.up;
             Press(ref input.skill2, input, 10);
+            Say($"Trademark stock {body.skillLocator.secondary.stock}/{body.skillLocator.secondary.maxStock}: nothing thrown ('too far')");
             Say("Trademark at the ground before the monster");
             Aim(input, new Vector3(0f, 0f, 12f));
             Press(ref input.skill2, input, 30);
             EngineLoop.RunFrames(60 * 4);
             Say($"monster health {monster.healthComponent.health:F0}, slowed {monster.HasBuff(RoR2Content.Buffs.Slow80)}");
 
+            Say("Rendezvous at the sky (no ground in range)");
+            input.aimDirection = Vector3.up;
+            Press(ref input.skill3, input, 10);
             Say("Rendezvous: anchor, then teleport");
             Aim(input, new Vector3(-8f, 0f, 6f));
             Press(ref input.skill3, input, 10);
@@ -66,15 +70,22 @@ namespace ChamberExample
             EngineLoop.RunFrames(90);
             Say($"body at {body.transform.position}, barrier {body.healthComponent.barrier:F1}");
 
-            Say("Tour De Force: equip, scope, shots");
+            EngineLoop.RunFrames(60); // the Trademark's field ends first
+            Say("Tour De Force: equip, scope, five shots at weak points (one each 0.8 s)");
             Press(ref input.skill4, input, 10);
-            Press(ref input.skill4, input, 10);
-            for (int i = 0; i < 5 && monster; i++)
+            Press(ref input.skill4, input, 30);
+            BuffIndex streak = BuffCatalog.FindBuffIndex("bdChamberTdfStreak");
+            for (int i = 0; i < 5; i++)
             {
-                Aim(input, monster.corePosition + Vector3.up * 0.6f);
-                Press(ref input.skill1, input, 40);
+                CharacterBody target = monster && monster.healthComponent.alive ? monster : other;
+                float before = target.healthComponent.health;
+                Aim(input, target.corePosition + Vector3.up * 0.6f);
+                Press(ref input.skill1, input, 50);
+                Say($"shot {i + 1}: {target.name} took {before - target.healthComponent.health:F0}, " +
+                    $"streak {target.GetBuffCount(streak)}, alive {target.healthComponent.alive}");
             }
-            EngineLoop.RunFrames(60 * 11);
+            EngineLoop.RunFrames(60);
+            Say($"special stock {body.skillLocator.special.stock}, cooldown {body.skillLocator.special.cooldownRemaining:F1} s");
 
             Say("console: chamber_cam side, chamber_cam_dist 5");
             RoR2.Console.instance.SubmitCmd(null, "chamber_cam side");
