@@ -4,6 +4,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Runtime.InteropServices;
 using RoR2;
 using RoR2.ContentManagement;
 using UnityEngine;
@@ -18,7 +19,11 @@ namespace ChamberExample
         {
             string game = Path.Combine(pluginFolder, "game");
             if (Environment.GetEnvironmentVariable("WINMM_OUT") == null)
+            {
                 Environment.SetEnvironmentVariable("WINMM_OUT", Path.Combine(game, "audio"));
+                // .NET keeps its own copy of the environment outside Windows; the audio device reads the process's.
+                if (!OperatingSystem.IsWindows()) setenv("WINMM_OUT", Path.Combine(game, "audio"), 1);
+            }
             Directory.CreateDirectory(Environment.GetEnvironmentVariable("WINMM_OUT"));
             Screen.SetResolution(1920, 1080, true);
 
@@ -80,7 +85,13 @@ namespace ChamberExample
             RoR2.Console.instance.SubmitCmd(null, "chamber_cam side");
             RoR2.Console.instance.SubmitCmd(null, "chamber_cam_dist 5");
             EngineLoop.RunFrames(10);
-            Say($"camera at {Camera.main.transform.position}, survivor at {body.transform.position}");
+            // The camera drawn on top is the one with the highest depth.
+            Camera view = Camera.main;
+            foreach (Camera c in UnityEngine.Object.FindObjectsOfType<Camera>()) if (c.depth > view.depth) view = c;
+            Transform model = body.modelLocator && body.modelLocator.modelTransform ? body.modelLocator.modelTransform : body.transform;
+            Vector3 offset = view.transform.position - body.corePosition;
+            Say($"{view.name} (depth {view.depth}) at {view.transform.position}, {offset.magnitude:F1} m from the survivor's core at "
+                + $"{body.corePosition}, {Vector3.Angle(Vector3.ProjectOnPlane(model.forward, Vector3.up), Vector3.ProjectOnPlane(offset, Vector3.up)):F0}° from its facing");
         }
 
         public static void Aim(InputBankTest input, Vector3 at)
@@ -97,6 +108,9 @@ namespace ChamberExample
         }
 
         private static void Say(string line) => Debug.Log("[example] " + line);
+
+        [DllImport("libc")]
+        private static extern int setenv(string name, string value, int overwrite);
     }
 
     // The item "Deadeye" belongs to another plugin, which adds it with its own content pack.

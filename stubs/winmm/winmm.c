@@ -1,9 +1,12 @@
 /* Stand-in for the Windows audio device (winmm waveOut): each opened device writes the 16-bit stereo PCM it is
-   given to a WAV file in the folder named by WINMM_OUT (nothing written when unset) and marks each buffer done. */
+   given to a WAV file in the folder named by WINMM_OUT (nothing written when unset) and plays its buffers one after
+   another in real time: a buffer is marked done once its play time has passed on the clock. */
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <time.h>
 #ifdef _WIN32
 #include <process.h>
 #define getpid _getpid
@@ -15,6 +18,7 @@
 
 #define MMSYSERR_NOERROR 0
 #define MMSYSERR_INVALHANDLE 5
+#define MMSYSERR_NOMEM 7
 #define MMSYSERR_INVALPARAM 11
 #define WAVERR_BADFORMAT 32
 #define WAVERR_STILLPLAYING 33
@@ -54,10 +58,64 @@ typedef struct
 {
     uint32_t magic;
     FILE *file;
-    uint32_t dataBytes;
+    uint32_t dataBytes, rate;
+    double playedUntil;
 } Device;
 
+/* Buffers written and not yet played, over all devices; a player thread marks them done when their time comes. */
+typedef struct
+{
+    Device *device;
+    WAVEHDR *hdr;
+    double end;
+} Queued;
+
+#define QUEUE_MAX 256
+static Queued queue[QUEUE_MAX];
+static int queued;
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_once_t playerOnce = PTHREAD_ONCE_INIT;
 static unsigned int opened;
+
+static double now(void)
+{
+    struct timespec t;
+    clock_gettime(CLOCK_MONOTONIC, &t);
+    return t.tv_sec + t.tv_nsec / 1e9;
+}
+
+/* Marks done and drops the queued buffers of one device (of all when NULL): every one when all is set, else those
+   played by now. Called with the lock held. */
+static void finish(Device *d, int all)
+{
+    double t = now();
+    for (int i = queued - 1; i >= 0; i--)
+        if ((!d || queue[i].device == d) && (all || queue[i].end <= t))
+        {
+            queue[i].hdr->dwFlags = (queue[i].hdr->dwFlags & ~WHDR_INQUEUE) | WHDR_DONE;
+            queue[i] = queue[--queued];
+        }
+}
+
+static void *play(void *arg)
+{
+    struct timespec tick = {0, 2000000};
+    for (;;)
+    {
+        nanosleep(&tick, NULL);
+        pthread_mutex_lock(&lock);
+        finish(NULL, 0);
+        pthread_mutex_unlock(&lock);
+    }
+    return arg;
+}
+
+static void start_player(void)
+{
+    pthread_t player;
+    if (pthread_create(&player, NULL, play, NULL) == 0)
+        pthread_detach(player);
+}
 
 static void put16(unsigned char *p, uint32_t v) { p[0] = (unsigned char)v; p[1] = (unsigned char)(v >> 8); }
 static void put32(unsigned char *p, uint32_t v) { put16(p, v & 0xFFFF); put16(p + 2, v >> 16); }
@@ -92,6 +150,8 @@ EXPORT int waveOutOpen(void **phwo, unsigned int device, const WAVEFORMATEX *fmt
     if (!d)
         return MMSYSERR_INVALPARAM;
     d->magic = DEVICE_MAGIC;
+    d->rate = fmt->nSamplesPerSec;
+    pthread_once(&playerOnce, start_player);
     const char *dir = getenv("WINMM_OUT");
     if (dir && *dir)
     {
@@ -127,7 +187,8 @@ EXPORT int waveOutUnprepareHeader(void *hwo, WAVEHDR *hdr, unsigned int size)
     return MMSYSERR_NOERROR;
 }
 
-/* The buffer is "played" at once: its bytes go to the file (a looped buffer once) and it is marked done. */
+/* The buffer's bytes go to the file at once (a looped buffer once), with the sizes in the header kept up to date;
+   the buffer is queued to play after the device's earlier ones. */
 EXPORT int waveOutWrite(void *hwo, WAVEHDR *hdr, unsigned int size)
 {
     Device *d = device_of(hwo);
@@ -137,20 +198,46 @@ EXPORT int waveOutWrite(void *hwo, WAVEHDR *hdr, unsigned int size)
         return MMSYSERR_INVALPARAM;
     if (!(hdr->dwFlags & WHDR_PREPARED))
         return WAVERR_UNPREPARED;
-    hdr->dwFlags = (hdr->dwFlags | WHDR_INQUEUE) & ~WHDR_DONE;
+    pthread_mutex_lock(&lock);
+    if (queued == QUEUE_MAX)
+    {
+        pthread_mutex_unlock(&lock);
+        return MMSYSERR_NOMEM;
+    }
     uint32_t length = hdr->dwBufferLength & ~3u;
     if (d->file && hdr->lpData && length > 0)
     {
+        unsigned char sizes[4];
         fwrite(hdr->lpData, 1, length, d->file);
         d->dataBytes += length;
+        put32(sizes, 36 + d->dataBytes);
+        fseek(d->file, 4, SEEK_SET);
+        fwrite(sizes, 1, 4, d->file);
+        put32(sizes, d->dataBytes);
+        fseek(d->file, 40, SEEK_SET);
+        fwrite(sizes, 1, 4, d->file);
+        fseek(d->file, 0, SEEK_END);
+        fflush(d->file);
     }
-    hdr->dwFlags = (hdr->dwFlags & ~WHDR_INQUEUE) | WHDR_DONE;
+    double start = d->playedUntil > now() ? d->playedUntil : now();
+    d->playedUntil = start + length / (d->rate * 4.0);
+    hdr->dwFlags = (hdr->dwFlags | WHDR_INQUEUE) & ~WHDR_DONE;
+    queue[queued++] = (Queued){d, hdr, d->playedUntil};
+    pthread_mutex_unlock(&lock);
     return MMSYSERR_NOERROR;
 }
 
+/* Stops playing: every queued buffer of the device is returned done. */
 EXPORT int waveOutReset(void *hwo)
 {
-    return device_of(hwo) ? MMSYSERR_NOERROR : MMSYSERR_INVALHANDLE;
+    Device *d = device_of(hwo);
+    if (!d)
+        return MMSYSERR_INVALHANDLE;
+    pthread_mutex_lock(&lock);
+    finish(d, 1);
+    d->playedUntil = 0;
+    pthread_mutex_unlock(&lock);
+    return MMSYSERR_NOERROR;
 }
 
 EXPORT int waveOutClose(void *hwo)
@@ -158,17 +245,11 @@ EXPORT int waveOutClose(void *hwo)
     Device *d = device_of(hwo);
     if (!d)
         return MMSYSERR_INVALHANDLE;
+    pthread_mutex_lock(&lock);
+    finish(d, 1);
+    pthread_mutex_unlock(&lock);
     if (d->file)
-    {
-        unsigned char size[4];
-        put32(size, 36 + d->dataBytes);
-        fseek(d->file, 4, SEEK_SET);
-        fwrite(size, 1, 4, d->file);
-        put32(size, d->dataBytes);
-        fseek(d->file, 40, SEEK_SET);
-        fwrite(size, 1, 4, d->file);
         fclose(d->file);
-    }
     d->magic = 0;
     free(d);
     return MMSYSERR_NOERROR;
