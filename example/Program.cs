@@ -67,6 +67,8 @@ namespace ChamberExample
             Aim(input, new Vector3(-8f, 0f, 6f));
             Press(ref input.skill3, input, 10);
             EngineLoop.RunFrames(30);
+            Say("HUD skill icons: " + string.Join(", ", Array.ConvertAll(UnityEngine.Object.FindObjectsOfType<RoR2.UI.SkillIcon>(),
+                icon => icon.iconImage.sprite ? icon.iconImage.sprite.name : "none")) + (body.portraitIcon ? ", a portrait" : ", no portrait"));
             Press(ref input.skill3, input, 10);
             EngineLoop.RunFrames(90);
             Say($"body at {body.transform.position}, barrier {body.healthComponent.barrier:F1}");
