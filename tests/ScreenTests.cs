@@ -133,6 +133,7 @@ namespace ChamberMod.Tests
         {
             int Shown() => world.Lines.Count(l => l.Contains("hint 'recall'"));
             Transform icon = HudIcon(Body.skillLocator.utility).transform;
+            EngineLoop.RunFrames(200); // a hint left by an earlier test goes first
             for (int i = 0; i < 4; i++)
             {
                 int before = Shown();
