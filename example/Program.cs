@@ -28,7 +28,7 @@ namespace ChamberExample
             Screen.SetResolution(1920, 1080, true);
 
             BepInEx.Bootstrap.Chainloader.Start(game, pluginFolder);
-            ContentManager.collectContentPackProviders += add => add(new DeadeyeContent());
+            ContentManager.collectContentPackProviders += add => add(new ItemContent("example.deadeye", "Deadeye", "ITEM_DEADEYE_NAME"));
             GameHost.LoadGame();
 
             CharacterMaster player = GameHost.StartRun("ChamberBody");
@@ -126,17 +126,25 @@ namespace ChamberExample
         private static extern int setenv(string name, string value, int overwrite);
     }
 
-    // The item "Deadeye" belongs to another plugin, which adds it with its own content pack.
-    public sealed class DeadeyeContent : IContentPackProvider
+    // An item of another plugin, added with that plugin's own content pack: "Deadeye" comes this way.
+    public sealed class ItemContent : IContentPackProvider
     {
         private readonly ContentPack pack = new ContentPack();
-        public string identifier => "example.deadeye";
+        private readonly string itemName, nameToken;
+        public string identifier { get; }
+
+        public ItemContent(string identifier, string itemName, string nameToken)
+        {
+            this.identifier = identifier;
+            this.itemName = itemName;
+            this.nameToken = nameToken;
+        }
 
         public IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args)
         {
             var item = ScriptableObject.CreateInstance<ItemDef>();
-            item.name = "Deadeye";
-            item.nameToken = "ITEM_DEADEYE_NAME";
+            item.name = itemName;
+            item.nameToken = nameToken;
             item.tier = ItemTier.Tier3;
             pack.itemDefs.Add(new[] { item });
             args.ReportProgress(1f);

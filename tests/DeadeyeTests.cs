@@ -152,35 +152,10 @@ namespace ChamberMod.Tests
     }
 
     // One more red item, added by its own content pack before the game loads, as another plugin would.
-    sealed class BehemothContent : IContentPackProvider
+    static class BehemothContent
     {
         [ModuleInitializer]
-        internal static void Add() => ContentManager.collectContentPackProviders += add => add(new BehemothContent());
-
-        readonly ContentPack pack = new ContentPack();
-        public string identifier => "tests.behemoth";
-
-        public IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args)
-        {
-            var item = ScriptableObject.CreateInstance<ItemDef>();
-            item.name = "Behemoth";
-            item.tier = ItemTier.Tier3;
-            pack.itemDefs.Add(new[] { item });
-            args.ReportProgress(1f);
-            yield break;
-        }
-
-        public IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args)
-        {
-            ContentPack.Copy(pack, args.output);
-            args.ReportProgress(1f);
-            yield break;
-        }
-
-        public IEnumerator FinalizeAsync(FinalizeAsyncArgs args)
-        {
-            args.ReportProgress(1f);
-            yield break;
-        }
+        internal static void Add() => ContentManager.collectContentPackProviders
+            += add => add(new ChamberExample.ItemContent("tests.behemoth", "Behemoth", null));
     }
 }
