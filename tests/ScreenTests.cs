@@ -198,6 +198,38 @@ namespace ChamberMod.Tests
         }
 
         [Fact]
+        public void AnchorStandsInItsRangeWallAndARemoteAnchorIsShownUntilCleared()
+        {
+            KitArt();
+            var kit = Body.GetComponent<ChamberRendezvousKit>() ?? Body.gameObject.AddComponent<ChamberRendezvousKit>();
+            MeshFilter wall = Made<MeshFilter>(() => kit.PlaceAnchor(Body.footPosition)).Single(f => f.name == "ChamberRangeWall");
+            Assert.Equal(Body.footPosition, wall.transform.position);
+            Assert.Equal(121.5f, wall.sharedMesh.bounds.extents.x, 2);
+            kit.Clear();
+            EngineLoop.RunFrames(1);
+            Assert.False(wall);
+
+            CharacterBody remote = GameHost.SpawnMonster("Lemurian", new Vector3(-120f, 0f, 120f));
+            Vector3 at = remote.footPosition + Vector3.forward * 5f;
+            // seen from a client, where the server owns the body
+            UnityEngine.Networking.NetworkServer.active = false;
+            try
+            {
+                Transform[] views = Made<Transform>(() => ChamberKitEvents.RaiseAnchorPlaced(remote, at))
+                    .Where(t => !t.parent && t.position == at).ToArray();
+                Assert.Equal(2, views.Length);
+                ChamberKitEvents.RaiseAnchorCleared(remote);
+                EngineLoop.RunFrames(1);
+                Assert.All(views, v => Assert.False(v));
+            }
+            finally
+            {
+                UnityEngine.Networking.NetworkServer.active = true;
+                Object.Destroy(remote.gameObject);
+            }
+        }
+
+        [Fact]
         public void TeleportBurstsAndTrapViewsFollowTheirEvents()
         {
             KitArt();

@@ -109,7 +109,7 @@ namespace ChamberMod.Skills
             // Tick treats a missing entry as enabled, so damage is on unless the setting is
             // explicitly off.
             FieldDamage = cfg.Bind(
-                "Kit", "FieldDamage", true, "The slow field also deals 50% of Chamber's damage per second.");
+                "Kit", "FieldDamage", true, "The slow field also deals 170% of Chamber's damage per second.");
             ChamberAudio = cfg.Bind(
                 "Audio",
                 "ChamberAudio",
