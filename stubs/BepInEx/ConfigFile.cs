@@ -41,7 +41,7 @@ namespace BepInEx.Configuration
                     return same;
                 throw new InvalidOperationException("[" + section + "] " + key + " is already bound as " + existing.SettingType.Name);
             }
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription ?? new ConfigDescription(string.Empty));
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription ?? new ConfigDescription(string.Empty));
             entries[id] = entry;
             if (orphans.TryGetValue(id, out string saved))
             {
@@ -134,35 +134,23 @@ namespace BepInEx.Configuration
         {
             Description = description ?? string.Empty;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
 
         public AcceptableValueBase AcceptableValues { get; }
-
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
-
         public abstract object Clamp(object value);
-
-        public abstract bool IsValid(object value);
 
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0)
                 throw new ArgumentException("minValue must be lower than maxValue");
@@ -183,11 +171,6 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value)
-        {
-            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        }
-
         public override string ToDescriptionString()
         {
             return "# Acceptable value range: From " + ConfigConverter.ToText(MinValue) + " to " + ConfigConverter.ToText(MaxValue);
@@ -196,21 +179,15 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile configFile, string section, string key, Type settingType, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile configFile, Type settingType, object defaultValue, ConfigDescription description)
         {
             ConfigFile = configFile;
-            Section = section;
-            Key = key;
             SettingType = settingType;
             DefaultValue = defaultValue;
             Description = description;
         }
 
         public ConfigFile ConfigFile { get; }
-
-        public string Section { get; }
-
-        public string Key { get; }
 
         public Type SettingType { get; }
 
@@ -247,8 +224,8 @@ namespace BepInEx.Configuration
     {
         private T value;
 
-        internal ConfigEntry(ConfigFile configFile, string section, string key, T defaultValue, ConfigDescription description)
-            : base(configFile, section, key, typeof(T), defaultValue, description)
+        internal ConfigEntry(ConfigFile configFile, T defaultValue, ConfigDescription description)
+            : base(configFile, typeof(T), defaultValue, description)
         {
             value = (T)ClampValue(defaultValue);
         }

@@ -7,14 +7,10 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
         Message = 8,
-        Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
+        Info = 16
     }
 
     public class LogEventArgs : EventArgs
@@ -83,8 +79,6 @@ namespace BepInEx.Logging
             Logger.Dispatch(this, new LogEventArgs(data, level, this));
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-
         public void LogError(object data) => Log(LogLevel.Error, data);
 
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
@@ -92,7 +86,5 @@ namespace BepInEx.Logging
         public void LogMessage(object data) => Log(LogLevel.Message, data);
 
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -16,8 +16,6 @@ namespace RoR2
         public enum VisibilityLevel
         {
             Invisible,
-            Cloaked,
-            Revealed,
             Visible
         }
 
@@ -85,9 +83,7 @@ namespace RoR2
         public enum DamageModifier
         {
             Normal,
-            SniperTarget,
-            Weak,
-            Barrier
+            SniperTarget
         }
 
         public HealthComponent healthComponent;
@@ -174,7 +170,6 @@ namespace RoR2
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = Array.Empty<SkinDef>();
-        public int currentSkinIndex = -1;
 
         private void Start()
         {
@@ -185,7 +180,6 @@ namespace RoR2
         {
             if (skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
             skins[skinIndex].Apply(gameObject);
-            currentSkinIndex = skinIndex;
         }
     }
 }

@@ -52,7 +52,6 @@ namespace RoR2
         public struct CameraParamsOverrideHandle
         {
             public object target;
-            public bool isValid => target != null;
         }
 
         private class OverrideEntry
@@ -165,7 +164,6 @@ namespace RoR2.HudOverlay
         internal readonly List<GameObject> instances = new List<GameObject>();
 
         public GameObject owner { get; internal set; }
-        public OverlayCreationParams creationParams { get; internal set; }
         public IReadOnlyList<GameObject> instancesList => instances;
 
         public event Action<OverlayController, GameObject> onInstanceAdded;
@@ -192,7 +190,7 @@ namespace RoR2.HudOverlay
 
         public static OverlayController AddOverlay(GameObject owner, OverlayCreationParams overlayCreationParams)
         {
-            OverlayController controller = new OverlayController { owner = owner, creationParams = overlayCreationParams };
+            OverlayController controller = new OverlayController { owner = owner };
             controllers.Add(controller);
             if (overlayCreationParams.prefab)
             {

@@ -10,8 +10,7 @@ namespace RoR2
         public enum FalloffModel
         {
             None,
-            DefaultBullet,
-            Buckshot
+            DefaultBullet
         }
 
         public struct BulletHit
@@ -22,7 +21,6 @@ namespace RoR2
             public float distance;
             public Collider collider;
             public HurtBox hitHurtBox;
-            public GameObject entityObject;
             public HurtBox.DamageModifier damageModifier;
             public bool isSniperHit;
         }
@@ -39,9 +37,7 @@ namespace RoR2
         public float damage = 1f;
         public float procCoefficient = 1f;
         public float force;
-        public float radius;
         public float maxDistance = 200f;
-        public bool smartCollision;
         public bool isCrit;
         public bool sniper;
         public FalloffModel falloffModel = FalloffModel.DefaultBullet;
@@ -60,8 +56,6 @@ namespace RoR2
             {
                 case FalloffModel.DefaultBullet:
                     return Mathf.Lerp(1f, 0.5f, Mathf.InverseLerp(25f, 60f, distance));
-                case FalloffModel.Buckshot:
-                    return Mathf.Lerp(1f, 0.25f, Mathf.InverseLerp(15f, 30f, distance));
                 default:
                     return 1f;
             }
@@ -100,7 +94,6 @@ namespace RoR2
                     distance = rh.distance,
                     collider = rh.collider,
                     hitHurtBox = hurtBox,
-                    entityObject = hurtBox && hurtBox.healthComponent ? hurtBox.healthComponent.gameObject : (rh.collider ? rh.collider.gameObject : null),
                     damageModifier = hurtBox ? hurtBox.damageModifier : HurtBox.DamageModifier.Normal,
                     isSniperHit = sniper && hurtBox && hurtBox.isSniperTarget
                 };
@@ -172,8 +165,6 @@ namespace RoR2
         public Vector3 origin;
         public Vector3 start;
         public Quaternion rotation = Quaternion.identity;
-        public float scale = 1f;
-        public Color32 color = new Color32(255, 255, 255, 255);
     }
 
     public static class EffectManager
@@ -181,8 +172,7 @@ namespace RoR2
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
         {
             if (!effectPrefab || effectData == null) return;
-            GameObject effect = Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);
-            effect.transform.localScale = effectPrefab.transform.localScale * effectData.scale;
+            Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);
         }
 
         public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit)

@@ -18,19 +18,13 @@ namespace RoR2
         NoneSpecified = 0,
         Primary = 1,
         Secondary = 2,
-        Utility = 4,
-        Special = 8,
-        Equipment = 16
+        Special = 8
     }
 
     public enum DamageColorIndex : byte
     {
         Default,
-        Bleed,
-        Heal,
-        Item,
-        Sniper,
-        WeakPoint
+        Sniper
     }
 
     public struct DamageTypeCombo
@@ -71,27 +65,19 @@ namespace RoR2
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody;
-        public readonly CharacterMaster victimMaster;
         public readonly TeamIndex victimTeamIndex;
         public readonly GameObject attacker;
         public readonly CharacterBody attackerBody;
-        public readonly CharacterMaster attackerMaster;
         public readonly TeamIndex attackerTeamIndex;
-        public readonly float damageDealt;
-        public readonly float combinedHealthBeforeDamage;
 
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim)
         {
             this.damageInfo = damageInfo;
             this.victim = victim;
-            this.damageDealt = damageDealt;
-            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
             victimBody = victim ? victim.body : null;
-            victimMaster = victimBody ? victimBody.master : null;
             victimTeamIndex = victimBody && victimBody.teamComponent ? victimBody.teamComponent.teamIndex : TeamIndex.None;
             attacker = damageInfo.attacker;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-            attackerMaster = attackerBody ? attackerBody.master : null;
             attackerTeamIndex = attackerBody && attackerBody.teamComponent ? attackerBody.teamComponent.teamIndex : TeamIndex.None;
         }
     }

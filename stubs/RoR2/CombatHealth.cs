@@ -49,15 +49,12 @@ namespace RoR2
                 CharacterBody attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
                 damage *= attackerBody ? attackerBody.critMultiplier : 2f;
             }
-            float before = Mathf.Max(0f, health) + barrier;
             float fromBarrier = Mathf.Min(barrier, damage);
             barrier -= fromBarrier;
             float rest = damage - fromBarrier;
             if (damageInfo.damageType.Has(DamageType.NonLethal)) rest = Mathf.Min(rest, health - 1f);
             health = Mathf.Max(0f, health - Mathf.Max(0f, rest));
-            DamageReport report = new DamageReport(damageInfo, this, damage, before);
-            GlobalEventManager.ServerDamageDealt(report);
-            if (health <= 0f) Die(report);
+            if (health <= 0f) Die(new DamageReport(damageInfo, this));
         }
 
         private void Die(DamageReport report)
@@ -93,7 +90,6 @@ namespace RoR2
         private static GlobalEventManager _instance;
 
         public static event Action<DamageReport> onDeathProcServer;
-        public static event Action<DamageReport> onServerDamageDealt;
 
         public static GlobalEventManager instance
         {
@@ -120,11 +116,6 @@ namespace RoR2
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
         {
             // The game's on-hit-all effects come from items; without such items a hit changes nothing here.
-        }
-
-        internal static void ServerDamageDealt(DamageReport report)
-        {
-            onServerDamageDealt?.Invoke(report);
         }
 
         internal static void ServerCharacterDeath(DamageReport report)

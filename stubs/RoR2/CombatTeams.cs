@@ -11,9 +11,7 @@ namespace RoR2
         Neutral = 0,
         Player = 1,
         Monster = 2,
-        Lunar = 3,
-        Void = 4,
-        Count = 5
+        Count = 3
     }
 
     public struct TeamMask
@@ -35,11 +33,6 @@ namespace RoR2
         public bool HasTeam(TeamIndex teamIndex)
         {
             return teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & (1 << (int)teamIndex)) != 0;
-        }
-
-        public void AddTeam(TeamIndex teamIndex)
-        {
-            if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a |= (byte)(1 << (int)teamIndex);
         }
 
         public void RemoveTeam(TeamIndex teamIndex)

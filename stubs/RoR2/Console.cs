@@ -52,10 +52,6 @@ namespace RoR2
     public enum ConVarFlags
     {
         None = 0,
-        ExecuteOnServer = 1,
-        SenderMustBeServer = 2,
-        Cheat = 4,
-        Engine = 8,
         Archive = 16
     }
 

@@ -31,21 +31,15 @@ namespace RoR2.ContentManagement
     public class GetContentPackAsyncArgs : ContentLoadArgsBase
     {
         public ContentPack output;
-        public int retriesRemaining;
     }
 
     public class FinalizeAsyncArgs : ContentLoadArgsBase
     {
-        public IReadOnlyList<ContentPack> finalContentPacks;
     }
 
     public class NamedAssetCollection<T> : IEnumerable<T>
     {
         readonly List<T> _items = new List<T>();
-
-        public int Length => _items.Count;
-
-        public T this[int index] => _items[index];
 
         public void Add(T[] items)
         {
@@ -54,22 +48,6 @@ namespace RoR2.ContentManagement
             {
                 if (item != null && !_items.Contains(item)) _items.Add(item);
             }
-        }
-
-        public static string NameOf(T item)
-        {
-            if (item is Type type) return type.FullName;
-            if (item is UnityEngine.Object obj) return obj ? obj.name : null;
-            return item?.ToString();
-        }
-
-        public T Find(string name)
-        {
-            foreach (var item in _items)
-            {
-                if (NameOf(item) == name) return item;
-            }
-            return default;
         }
 
         public T[] ToArray() => _items.ToArray();
@@ -85,30 +63,24 @@ namespace RoR2.ContentManagement
         public NamedAssetCollection<GameObject> bodyPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<GameObject> masterPrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>();
-        public NamedAssetCollection<GameObject> networkedObjectPrefabs = new NamedAssetCollection<GameObject>();
-        public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
         public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
         public NamedAssetCollection<RoR2.Skills.SkillDef> skillDefs = new NamedAssetCollection<RoR2.Skills.SkillDef>();
         public NamedAssetCollection<RoR2.Skills.SkillFamily> skillFamilies = new NamedAssetCollection<RoR2.Skills.SkillFamily>();
         public NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
         public NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
         public NamedAssetCollection<ItemDef> itemDefs = new NamedAssetCollection<ItemDef>();
-        public NamedAssetCollection<EquipmentDef> equipmentDefs = new NamedAssetCollection<EquipmentDef>();
 
         public static void Copy(ContentPack src, ContentPack dest)
         {
             dest.bodyPrefabs.Add(src.bodyPrefabs.ToArray());
             dest.masterPrefabs.Add(src.masterPrefabs.ToArray());
             dest.projectilePrefabs.Add(src.projectilePrefabs.ToArray());
-            dest.networkedObjectPrefabs.Add(src.networkedObjectPrefabs.ToArray());
-            dest.effectDefs.Add(src.effectDefs.ToArray());
             dest.survivorDefs.Add(src.survivorDefs.ToArray());
             dest.skillDefs.Add(src.skillDefs.ToArray());
             dest.skillFamilies.Add(src.skillFamilies.ToArray());
             dest.entityStateTypes.Add(src.entityStateTypes.ToArray());
             dest.buffDefs.Add(src.buffDefs.ToArray());
             dest.itemDefs.Add(src.itemDefs.ToArray());
-            dest.equipmentDefs.Add(src.equipmentDefs.ToArray());
         }
     }
 
@@ -117,10 +89,6 @@ namespace RoR2.ContentManagement
         public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
 
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
-
-        static readonly List<ContentPack> _loaded = new List<ContentPack>();
-
-        public static IReadOnlyList<ContentPack> allLoadedContentPacks => _loaded;
 
         // Collects the providers (the game's own first), runs each one's three stages to the end
         // and returns the packs they generated.
@@ -136,19 +104,19 @@ namespace RoR2.ContentManagement
                 var args = new LoadStaticContentAsyncArgs();
                 Run(provider, "LoadStaticContentAsync", () => provider.LoadStaticContentAsync(args));
             }
-            _loaded.Clear();
+            var loaded = new List<ContentPack>();
             foreach (var provider in providers)
             {
                 var args = new GetContentPackAsyncArgs { output = new ContentPack { identifier = provider.identifier } };
                 Run(provider, "GenerateContentPackAsync", () => provider.GenerateContentPackAsync(args));
-                _loaded.Add(args.output);
+                loaded.Add(args.output);
             }
             foreach (var provider in providers)
             {
-                var args = new FinalizeAsyncArgs { finalContentPacks = _loaded };
+                var args = new FinalizeAsyncArgs();
                 Run(provider, "FinalizeAsync", () => provider.FinalizeAsync(args));
             }
-            return _loaded;
+            return loaded;
         }
 
         static void Run(IContentPackProvider provider, string stage, Func<IEnumerator> start)

@@ -1,13 +1,8 @@
-// Stand-in for the game's content definitions (RoR2): survivors, items, equipment, effects, unlockables and viewables nodes.
+// Stand-in for the game's content definitions (RoR2): survivors, items, equipment, unlockables and viewables nodes.
 using UnityEngine;
 
 namespace RoR2
 {
-    public enum SurvivorIndex
-    {
-        None = -1
-    }
-
     public class SurvivorDef : ScriptableObject
     {
         public string cachedName;
@@ -18,7 +13,6 @@ namespace RoR2
         public string outroFlavorToken;
         public string mainEndingEscapeFailureFlavorToken;
         public Color primaryColor;
-        public SurvivorIndex survivorIndex { get; set; } = SurvivorIndex.None;
     }
 
     public enum ItemIndex
@@ -31,8 +25,6 @@ namespace RoR2
         Tier1,
         Tier2,
         Tier3,
-        Lunar,
-        Boss,
         NoTier
     }
 
@@ -40,50 +32,17 @@ namespace RoR2
     {
         public ItemIndex itemIndex { get; set; } = ItemIndex.None;
         public string nameToken;
-        public string pickupToken;
-        public string descriptionToken;
-        public string loreToken;
         public ItemTier tier = ItemTier.NoTier;
-        public bool hidden;
         public bool canRemove = true;
-        public Sprite pickupIconSprite;
-    }
-
-    public enum EquipmentIndex
-    {
-        None = -1
     }
 
     public class EquipmentDef : ScriptableObject
     {
-        public EquipmentIndex equipmentIndex { get; set; } = EquipmentIndex.None;
         public string nameToken;
-        public string pickupToken;
-        public string descriptionToken;
-    }
-
-    public class EffectDef
-    {
-        public GameObject prefab;
-
-        public EffectDef()
-        {
-        }
-
-        public EffectDef(GameObject prefab)
-        {
-            this.prefab = prefab;
-        }
-
-        public string prefabName => prefab ? prefab.name : null;
-
-        public override string ToString() => prefabName;
     }
 
     public class UnlockableDef : ScriptableObject
     {
-        public string cachedName;
-        public string nameToken;
     }
 
     public static class ViewablesCatalog

@@ -11,10 +11,6 @@ namespace EntityStates
         Any,
         Skill,
         PrioritySkill,
-        Pain,
-        Stun,
-        Frozen,
-        Vehicle,
         Death
     }
 
@@ -29,13 +25,7 @@ namespace EntityStates
             _stateType = stateType != null && typeof(EntityState).IsAssignableFrom(stateType) ? stateType : null;
         }
 
-        public Type stateType
-        {
-            get { return _stateType; }
-            set { _stateType = value != null && typeof(EntityState).IsAssignableFrom(value) ? value : null; }
-        }
-
-        public string typeName => _stateType != null ? _stateType.FullName : "";
+        public Type stateType => _stateType;
     }
 
     public class EntityState

@@ -2,7 +2,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using RoR2.ContentManagement;
-using RoR2.Skills;
 using RoR2.UI;
 using UnityEngine;
 using UnityEngine.UI;
@@ -64,29 +63,21 @@ namespace RoR2
             var bodies = new List<GameObject>();
             var masters = new List<GameObject>();
             var survivors = new List<SurvivorDef>();
-            var skills = new List<SkillDef>();
-            var families = new List<SkillFamily>();
             var buffs = new List<BuffDef>();
             var items = new List<ItemDef>();
-            var equipment = new List<EquipmentDef>();
             foreach (var pack in packs)
             {
                 bodies.AddRange(pack.bodyPrefabs);
                 masters.AddRange(pack.masterPrefabs);
                 survivors.AddRange(pack.survivorDefs);
-                skills.AddRange(pack.skillDefs);
-                families.AddRange(pack.skillFamilies);
                 buffs.AddRange(pack.buffDefs);
                 items.AddRange(pack.itemDefs);
-                equipment.AddRange(pack.equipmentDefs);
             }
             BodyCatalog.SetBodyPrefabs(bodies.ToArray());
             MasterCatalog.SetMasterPrefabs(masters.ToArray());
             SurvivorCatalog.SetSurvivorDefs(survivors.ToArray());
-            SkillCatalog.SetSkillDefs(skills.ToArray(), families.ToArray());
             BuffCatalog.SetBuffDefs(buffs.ToArray());
             ItemCatalog.SetItemDefs(items.ToArray());
-            EquipmentCatalog.SetEquipmentDefs(equipment.ToArray());
         }
 
         // Four skill icons along the bottom right of the screen, first slot leftmost.

@@ -43,8 +43,6 @@ namespace RoR2
 
         public int GetItemCountPermanent(ItemIndex itemIndex) => Valid(itemIndex) ? _permanent[(int)itemIndex] : 0;
 
-        public int GetItemCountDisabled(ItemIndex itemIndex) => Valid(itemIndex) ? _disabled[(int)itemIndex] : 0;
-
         // A disabled stack stops counting until the item is recounted as not removable.
         public void DisableItem(ItemIndex itemIndex)
         {
@@ -139,8 +137,6 @@ namespace RoR2
                 return result;
             }
         }
-
-        public float nextNormalizedFloat => (nextUlong >> 40) / (float)(1UL << 24);
 
         public int RangeInt(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : minInclusive + (int)(nextUlong % (ulong)(maxExclusive - minInclusive));

@@ -8,7 +8,6 @@ namespace RoR2
 {
     public class Interactor : MonoBehaviour
     {
-        public float maxInteractionDistance = 1f;
     }
 
     public enum CostTypeIndex
@@ -16,9 +15,7 @@ namespace RoR2
         None = -1,
         WhiteItem,
         GreenItem,
-        RedItem,
-        BossItem,
-        LunarItem
+        RedItem
     }
 
     public class CostTypeDef
@@ -61,7 +58,7 @@ namespace RoR2
 
     public static class CostTypeCatalog
     {
-        static readonly ItemTier[] Tiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3, ItemTier.Boss, ItemTier.Lunar };
+        static readonly ItemTier[] Tiers = { ItemTier.Tier1, ItemTier.Tier2, ItemTier.Tier3 };
         static CostTypeDef[] _defs;
 
         public static CostTypeDef GetCostTypeDef(CostTypeIndex costTypeIndex)
@@ -82,14 +79,6 @@ namespace RoR2
         public struct Option
         {
             public PickupIndex pickupIndex;
-            public bool available;
-        }
-
-        public Option[] options = new Option[0];
-
-        public void SetOptionsFromInteractor(Interactor activator)
-        {
-            options = GetGeneratedOptionsFromInteractor(activator);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -103,7 +92,7 @@ namespace RoR2
             {
                 foreach (var index in inventory.RemovableItems())
                 {
-                    result.Add(new Option { pickupIndex = PickupCatalog.FindPickupIndex(index), available = true });
+                    result.Add(new Option { pickupIndex = PickupCatalog.FindPickupIndex(index) });
                 }
             }
             return result.ToArray();
@@ -133,20 +122,6 @@ namespace RoR2
             var inventory = Inventory.Of(body);
             return def && def.canRemove && inventory && inventory.GetItemCount(itemIndex) > 0;
         }
-
-        // Disables one stack of an item picked at random among those that may be disabled.
-        public ItemIndex DisableRandomItem(Xoroshiro128Plus rng)
-        {
-            var candidates = new List<ItemIndex>();
-            for (int i = 0; i < ItemCatalog.itemCount; i++)
-            {
-                if (CanDisableItem((ItemIndex)i)) candidates.Add((ItemIndex)i);
-            }
-            if (candidates.Count == 0) return ItemIndex.None;
-            var picked = rng.NextElementUniform(candidates);
-            Inventory.Of(body).DisableItem(picked);
-            return picked;
-        }
     }
 
     public class ItemStealController : MonoBehaviour
@@ -162,8 +137,7 @@ namespace RoR2
                 this.thiefInventory = thiefInventory;
             }
 
-            // Moves up to maxStackToSteal of a removable item from the victim to the thief and
-            // returns how many were taken.
+            // Moves up to maxStackToSteal of a removable item from the victim to the thief.
             [MethodImpl(MethodImplOptions.NoInlining)]
             public int StealItem(ItemIndex itemIndex, int maxStackToSteal)
             {
@@ -185,7 +159,6 @@ namespace RoR2.Items
     public class LunarSunBehavior : MonoBehaviour
     {
         public CharacterBody body;
-        public int stack = 1;
         public Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -15,8 +15,6 @@ namespace RoR2
 
         public readonly string name;
         public string selfName;
-        public string folder;
-        public string iconPath;
         readonly Dictionary<string, string> _strings = new Dictionary<string, string>();
 
         Language(string name)
@@ -28,8 +26,6 @@ namespace RoR2
         public static Language english => GetOrCreate("en");
 
         public static Language currentLanguage { get; private set; }
-
-        public static string currentLanguageName => (currentLanguage ?? english).name;
 
         public static IEnumerable<Language> GetAllLanguages() => _languages.Values;
 
@@ -80,9 +76,6 @@ namespace RoR2
                 foreach (var dir in Directory.GetDirectories(root))
                 {
                     var language = GetOrCreate(Path.GetFileName(dir));
-                    language.folder = dir;
-                    string icon = Path.Combine(dir, "icon.png");
-                    if (File.Exists(icon)) language.iconPath = icon;
                     string meta = Path.Combine(dir, "language.json");
                     if (!File.Exists(meta)) continue;
                     try

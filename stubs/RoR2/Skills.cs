@@ -12,11 +12,8 @@ namespace RoR2
         public enum SkillOverridePriority
         {
             Default,
-            Loadout,
-            Upgrade,
             Replacement,
-            Contextual,
-            Network
+            Contextual
         }
 
         private struct SkillOverride
@@ -164,7 +161,6 @@ namespace RoR2
             public bool enabled;
             public string skillNameToken;
             public string skillDescriptionToken;
-            public string keywordToken;
             public Sprite icon;
         }
 
@@ -220,7 +216,6 @@ namespace RoR2.Skills
         public bool mustKeyPress;
         public bool resetCooldownTimerOnUse;
         public bool dontAllowPastMaxStocks;
-        public int skillIndex = -1;
 
         public virtual bool IsReady(GenericSkill skillSlot)
         {
@@ -264,8 +259,7 @@ namespace RoR2.Skills
         }
 
         public Variant[] variants = Array.Empty<Variant>();
-        public uint defaultVariantIndex;
 
-        public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
+        public SkillDef defaultSkillDef => variants != null && variants.Length > 0 ? variants[0].skillDef : null;
     }
 }

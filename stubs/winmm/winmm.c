@@ -23,7 +23,6 @@
 #define WAVERR_BADFORMAT 32
 #define WAVERR_STILLPLAYING 33
 #define WAVERR_UNPREPARED 34
-#define WAVE_FORMAT_QUERY 0x1
 #define WHDR_DONE 0x1
 #define WHDR_PREPARED 0x2
 #define WHDR_INQUEUE 0x10
@@ -137,13 +136,11 @@ static void write_header(FILE *f, uint32_t rate, uint32_t dataBytes)
 
 EXPORT int waveOutOpen(void **phwo, unsigned int device, const WAVEFORMATEX *fmt, uintptr_t callback, uintptr_t instance, unsigned int flags)
 {
-    (void)device; (void)callback; (void)instance;
+    (void)device; (void)callback; (void)instance; (void)flags;
     if (!fmt)
         return MMSYSERR_INVALPARAM;
     if (fmt->wFormatTag != 1 || fmt->nChannels != 2 || fmt->wBitsPerSample != 16 || fmt->nSamplesPerSec == 0)
         return WAVERR_BADFORMAT;
-    if (flags & WAVE_FORMAT_QUERY)
-        return MMSYSERR_NOERROR;
     if (!phwo)
         return MMSYSERR_INVALPARAM;
     Device *d = (Device *)calloc(1, sizeof(Device));
