@@ -7,9 +7,7 @@ namespace UnityEngine
 {
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             if (data == null || data.Length == 0) return false;
             ImageResult image;
@@ -32,7 +30,7 @@ namespace UnityEngine
             }
             tex.Reinitialize(w, h);
             tex.SetPixels32(px);
-            tex.Apply(true, markNonReadable);
+            tex.Apply();
             return true;
         }
 

@@ -4,13 +4,9 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-
     public struct AsyncOperationHandle<TObject>
     {
         public TObject Result { get; internal set; }
-        public AsyncOperationStatus Status { get; internal set; }
-        public bool IsDone => Status != AsyncOperationStatus.None;
 
         public TObject WaitForCompletion() => Result;
     }
@@ -27,19 +23,15 @@ namespace UnityEngine.AddressableAssets
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
             if (key != null && s_assets.TryGetValue(key.ToString(), out Object asset) && asset && asset is TObject result)
-                return new AsyncOperationHandle<TObject> { Result = result, Status = AsyncOperationStatus.Succeeded };
+                return new AsyncOperationHandle<TObject> { Result = result };
             Debug.LogError("InvalidKeyException: No Location found for Key=" + key + ", Type=" + typeof(TObject).Name);
-            return new AsyncOperationHandle<TObject> { Status = AsyncOperationStatus.Failed };
+            return new AsyncOperationHandle<TObject>();
         }
     }
 
     public class AssetReference
     {
-        public string AssetGUID { get; set; } = "";
-
-        public AssetReference()
-        {
-        }
+        public string AssetGUID { get; set; }
 
         public AssetReference(string guid)
         {

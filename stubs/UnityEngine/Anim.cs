@@ -1,5 +1,4 @@
 // Stand-in for the engine's animation system (UnityEngine.Animator, RuntimeAnimatorController, AnimationClip, Avatar): layered state machines with timed states, parameters, transitions and weights, advanced every frame.
-using System;
 using System.Collections.Generic;
 using System.Text;
 
@@ -7,7 +6,7 @@ namespace UnityEngine
 {
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     public class AnimatorControllerParameter
     {
@@ -25,7 +24,6 @@ namespace UnityEngine
 
         public float length { get; internal set; }
         public bool isLooping { get; internal set; }
-        public float frameRate { get; set; } = 30f;
 
         public void SampleAnimation(GameObject go, float time)
         {
@@ -78,16 +76,11 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         internal int m_FullPath, m_Name;
-        internal float m_NormalizedTime, m_Length, m_Speed, m_SpeedMultiplier;
-        internal bool m_Loop;
+        internal float m_NormalizedTime, m_Length;
 
-        public int fullPathHash => m_FullPath;
         public int shortNameHash => m_Name;
         public float normalizedTime => m_NormalizedTime;
         public float length => m_Length;
-        public float speed => m_Speed;
-        public float speedMultiplier => m_SpeedMultiplier;
-        public bool loop => m_Loop;
 
         public bool IsName(string name)
         {
@@ -199,16 +192,12 @@ namespace UnityEngine
                 run.values[hash] = value;
         }
 
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => Value(id) != 0f;
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => Set(id, value ? 1f : 0f, AnimatorControllerParameterType.Bool);
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public float GetFloat(int id) => Value(id);
+        public float GetFloat(string name) => Value(StringToHash(name));
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => Set(id, value, AnimatorControllerParameterType.Float);
-        public void SetInteger(string name, int value) => Set(StringToHash(name), value, AnimatorControllerParameterType.Int);
-        public void SetTrigger(string name) => Set(StringToHash(name), 1f, AnimatorControllerParameterType.Trigger);
 
         public int GetLayerIndex(string layerName)
         {
@@ -238,11 +227,9 @@ namespace UnityEngine
             return l != null && Find(l.def, stateID) != null;
         }
 
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) =>
-            Play(StringToHash(stateName), layer, normalizedTime);
-
-        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
+            int stateNameHash = StringToHash(stateName);
             var run = Run();
             if (run == null) return;
             for (int i = 0; i < run.layers.Count; i++)
@@ -282,7 +269,7 @@ namespace UnityEngine
             return new AnimatorStateInfo
             {
                 m_FullPath = s.fullHash, m_Name = s.hash, m_NormalizedTime = time,
-                m_Length = rate > 0f ? s.length / rate : s.length, m_Speed = s.speed, m_SpeedMultiplier = Multiplier(s), m_Loop = s.loop
+                m_Length = rate > 0f ? s.length / rate : s.length
             };
         }
 

@@ -107,8 +107,6 @@ namespace UnityEngine
             return names;
         }
 
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
-
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
 
         public Object LoadAsset(string name, Type type)
@@ -122,9 +120,7 @@ namespace UnityEngine
             return null;
         }
 
-        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => LoadAssetAsync(name, typeof(T));
-
-        public AssetBundleRequest LoadAssetAsync(string name, Type type) => new AssetBundleRequest { asset = LoadAsset(name, type) };
+        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest { asset = LoadAsset(name, typeof(T)) };
 
         public void Unload(bool unloadAllLoadedObjects)
         {

@@ -47,10 +47,8 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_Active;
         public bool activeInHierarchy => m_Active && !m_Destroyed && (m_Transform.m_Parent == null || m_Transform.m_Parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -119,10 +117,7 @@ namespace UnityEngine
             if (typeof(Transform).IsAssignableFrom(type)) return m_Transform.GetType() == type ? m_Transform : ReplaceTransform(type);
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type req in new[] { rc.m_Type0, rc.m_Type1 })
-                {
-                    if (req != null && !GetComponent(req)) AddComponent(req);
-                }
+                if (!GetComponent(rc.m_Type0)) AddComponent(rc.m_Type0);
             }
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
@@ -198,12 +193,6 @@ namespace UnityEngine
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.m_Transform;
 
-        public string tag
-        {
-            get { return m_GameObject.tag; }
-            set { m_GameObject.tag = value; }
-        }
-
         internal override string GetName() => m_GameObject != null ? m_GameObject.name : "";
 
         internal override void SetName(string value)
@@ -215,7 +204,6 @@ namespace UnityEngine
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
 
         internal override void DestroyNow()

@@ -1,6 +1,5 @@
 // Stand-in for the engine's MonoBehaviour (UnityEngine): script messages found by reflection, coroutines
-// (yield null, WaitForSeconds, WaitForEndOfFrame, nested IEnumerator, Coroutine,
-// AsyncOperation) and the yield instruction types.
+// (yield null, WaitForSeconds, nested IEnumerator) and the yield instruction types.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -96,19 +95,13 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
                 return null;
             }
-            var c = new Coroutine { owner = this, first = routine };
+            var c = new Coroutine { owner = this };
             c.stack.Push(routine);
             c.Step();
             if (!c.done) EngineLoop.coroutines.Add(c);
             return c;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.done = true;
-        }
-
-        public void StopCoroutine(IEnumerator routine) => EngineLoop.coroutines.ForEach(c => c.done |= c.owner == this && c.first == routine);
         public void StopAllCoroutines() => EngineLoop.coroutines.ForEach(c => c.done |= ReferenceEquals(c.owner, this));
     }
 
@@ -120,23 +113,11 @@ namespace UnityEngine
     {
         internal MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal IEnumerator first;
         internal object wait;
         internal double until;
         internal bool done;
 
-        internal enum Phase
-        {
-            Fixed,
-            Update,
-            EndOfFrame
-        }
-
-        internal bool Ready(Phase phase)
-        {
-            if (wait is WaitForEndOfFrame) return phase == Phase.EndOfFrame;
-            return phase == Phase.Update && (!(wait is WaitForSeconds) || EngineLoop.time >= until) && (!(wait is Coroutine other) || other.done) && (!(wait is AsyncOperation op) || op.isDone);
-        }
+        internal bool Ready() => !(wait is WaitForSeconds) || EngineLoop.time >= until;
 
         internal void Step()
         {
@@ -177,15 +158,5 @@ namespace UnityEngine
         {
             m_Seconds = seconds;
         }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; protected set; } = true;
-        public float progress { get; protected set; } = 1f;
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the engine's UnityEngine.SceneManagement (one always-loaded scene), UnityEngine.Events
-// (UnityEvent/UnityAction) and UnityEngine.Scripting (Preserve): namespaces the plugin imports.
+// Stand-in for the engine's UnityEngine.SceneManagement, UnityEngine.Events and UnityEngine.Scripting:
+// namespaces the plugin imports, each with one type.
 using System;
 
 namespace UnityEngine.SceneManagement
@@ -8,25 +8,11 @@ namespace UnityEngine.SceneManagement
     {
         public string name => "Main";
     }
-
-    public static class SceneManager
-    {
-        public static Scene GetActiveScene() => new Scene();
-    }
 }
 
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-
-    public class UnityEvent
-    {
-        private UnityAction calls;
-
-        public void AddListener(UnityAction call) => calls += call;
-        public void RemoveListener(UnityAction call) => calls -= call;
-        public void Invoke() => calls?.Invoke();
-    }
 }
 
 namespace UnityEngine.Scripting

@@ -14,7 +14,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error,
-        Assert,
         Warning,
         Log,
         Exception
@@ -40,8 +39,6 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
 
         internal static void Raise(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);
-
-        public static bool isPlaying => true;
     }
 
     public static class Random
@@ -50,7 +47,6 @@ namespace UnityEngine
 
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * value;
-        public static int Range(int min, int max) => max > min ? rng.Next(min, max) : min;
 
         public static Vector3 insideUnitSphere
         {
@@ -69,10 +65,7 @@ namespace UnityEngine
 
     public enum EventType
     {
-        MouseDown = 0,
-        MouseUp = 1,
-        Repaint = 7,
-        Layout = 8
+        Repaint = 7
     }
 
     public class Event
@@ -101,8 +94,6 @@ namespace UnityEngine
 
         private static IEnumerable<FieldInfo> Fields(Type type) => type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
             .Where(f => !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)));
-
-        public static string ToJson(object obj) => ToJson(obj, false);
 
         public static string ToJson(object obj, bool prettyPrint)
         {
@@ -155,16 +146,10 @@ namespace UnityEngine
     public sealed class RequireComponent : Attribute
     {
         public Type m_Type0;
-        public Type m_Type1;
 
         public RequireComponent(Type requiredComponent)
         {
             m_Type0 = requiredComponent;
-        }
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent)
-        {
-            m_Type1 = requiredComponent2;
         }
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for the engine's player loop and Time (UnityEngine). Host entry: EngineLoop.RunFrames runs whole
 // frames of 1/60 s: Start, FixedUpdate steps of Time.fixedDeltaTime (with bodies moved), Update, coroutines,
-// LateUpdate, OnGUI with a Repaint event, end-of-frame coroutines, then delayed Destroy.
+// LateUpdate, OnGUI with a Repaint event, then delayed Destroy.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -53,16 +53,14 @@ namespace UnityEngine
                     inFixed = true;
                     Call(Msg.FixedUpdate);
                     Physics.Step(Time.fixedDeltaTime);
-                    Resume(Coroutine.Phase.Fixed);
                     inFixed = false;
                 }
                 RunStarts();
                 Call(Msg.Update);
-                Resume(Coroutine.Phase.Update);
+                Resume();
                 Call(Msg.LateUpdate);
                 Event.current = new Event { type = EventType.Repaint };
                 Call(Msg.OnGUI);
-                Resume(Coroutine.Phase.EndOfFrame);
                 var due = pendingDestroy.FindAll(p => p.Value <= time);
                 pendingDestroy.RemoveAll(p => p.Value <= time);
                 due.ForEach(p => p.Key.DestroyNow());
@@ -88,12 +86,12 @@ namespace UnityEngine
             }
         }
 
-        private static void Resume(Coroutine.Phase phase)
+        private static void Resume()
         {
             foreach (Coroutine c in coroutines.ToArray())
             {
                 c.done |= !c.owner || !c.owner.gameObject.activeInHierarchy;
-                if (!c.done && c.Ready(phase)) c.Step();
+                if (!c.done && c.Ready()) c.Step();
             }
             coroutines.RemoveAll(c => c.done);
         }
@@ -107,7 +105,6 @@ namespace UnityEngine
         public static float deltaTime => EngineLoop.inFixed ? fixedDeltaTime : s_DeltaTime;
         public static float unscaledTime => (float)EngineLoop.unscaledTime;
         public static float unscaledDeltaTime => EngineLoop.FrameSeconds;
-        public static float fixedTime => (float)EngineLoop.fixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount => EngineLoop.frameCount;

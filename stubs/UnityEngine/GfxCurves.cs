@@ -10,10 +10,6 @@ namespace UnityEngine
         public float inTangent;
         public float outTangent;
 
-        public Keyframe(float time, float value) : this(time, value, 0f, 0f)
-        {
-        }
-
         public Keyframe(float time, float value, float inTangent, float outTangent)
         {
             this.time = time;
@@ -108,32 +104,31 @@ namespace UnityEngine
             var ck = colorKeys;
             if (ck.Length > 0)
             {
-                c = ck[ck.Length - 1].color;
-                if (time <= ck[0].time) c = ck[0].color;
-                else
-                    for (int i = 1; i < ck.Length; i++)
-                        if (time <= ck[i].time)
-                        {
-                            c = Color.Lerp(ck[i - 1].color, ck[i].color, (time - ck[i - 1].time) / Mathf.Max(1e-6f, ck[i].time - ck[i - 1].time));
-                            break;
-                        }
+                float f = Locate(Array.ConvertAll(ck, k => k.time), time, out int lo, out int hi);
+                c = Color.Lerp(ck[lo].color, ck[hi].color, f);
             }
-            float alpha = 1f;
             var ak = alphaKeys;
+            c.a = 1f;
             if (ak.Length > 0)
             {
-                alpha = ak[ak.Length - 1].alpha;
-                if (time <= ak[0].time) alpha = ak[0].alpha;
-                else
-                    for (int i = 1; i < ak.Length; i++)
-                        if (time <= ak[i].time)
-                        {
-                            alpha = Mathf.Lerp(ak[i - 1].alpha, ak[i].alpha, (time - ak[i - 1].time) / Mathf.Max(1e-6f, ak[i].time - ak[i - 1].time));
-                            break;
-                        }
+                float f = Locate(Array.ConvertAll(ak, k => k.time), time, out int lo, out int hi);
+                c.a = Mathf.Lerp(ak[lo].alpha, ak[hi].alpha, f);
             }
-            c.a = alpha;
             return c;
+        }
+
+        // The keys around time (the first or last one on both sides outside them) and the fraction between them.
+        private static float Locate(float[] times, float time, out int lo, out int hi)
+        {
+            lo = hi = time <= times[0] ? 0 : times.Length - 1;
+            for (int i = 1; i < times.Length && hi > 0; i++)
+                if (time <= times[i])
+                {
+                    lo = i - 1;
+                    hi = i;
+                    return (time - times[lo]) / Mathf.Max(1e-6f, times[hi] - times[lo]);
+                }
+            return 0f;
         }
     }
 }

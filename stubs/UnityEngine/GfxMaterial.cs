@@ -59,10 +59,12 @@ namespace UnityEngine
             set => SetTexture("_MainTex", value);
         }
 
+        private Vector4 MainTextureST => _vectors.TryGetValue("_MainTex_ST", out Vector4 v) ? v : new Vector4(1f, 1f, 0f, 0f);
+
         public Vector2 mainTextureScale
         {
-            get => GetTextureScale("_MainTex");
-            set => SetTextureScale("_MainTex", value);
+            get => new Vector2(MainTextureST.x, MainTextureST.y);
+            set => _vectors["_MainTex_ST"] = new Vector4(value.x, value.y, MainTextureST.z, MainTextureST.w);
         }
 
         public bool HasProperty(string name) =>
@@ -73,23 +75,9 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => _floats[name] = value;
         public float GetFloat(string name) => _floats.TryGetValue(name, out float f) ? f : 0f;
         public void SetVector(string name, Vector4 value) => _vectors[name] = value;
-        public Vector4 GetVector(string name) => _vectors.TryGetValue(name, out Vector4 v) ? v : Vector4.zero;
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture t) && t ? t : null;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-
-        public Vector2 GetTextureScale(string name)
-        {
-            var st = _vectors.TryGetValue(name + "_ST", out Vector4 v) ? v : new Vector4(1f, 1f, 0f, 0f);
-            return new Vector2(st.x, st.y);
-        }
-
-        public void SetTextureScale(string name, Vector2 value)
-        {
-            var st = _vectors.TryGetValue(name + "_ST", out Vector4 v) ? v : new Vector4(1f, 1f, 0f, 0f);
-            _vectors[name + "_ST"] = new Vector4(value.x, value.y, st.z, st.w);
-        }
     }
 }

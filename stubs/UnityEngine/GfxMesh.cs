@@ -18,30 +18,32 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public int vertexCount => _vertices.Length;
 
+        private static T[] Copy<T>(T[] a) => a != null ? (T[])a.Clone() : new T[0];
+
         public Vector3[] vertices
         {
-            get => (Vector3[])_vertices.Clone();
-            set => _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0];
+            get => Copy(_vertices);
+            set => _vertices = Copy(value);
         }
 
         public Vector3[] normals
         {
-            get => (Vector3[])_normals.Clone();
-            set => _normals = value != null ? (Vector3[])value.Clone() : new Vector3[0];
+            get => Copy(_normals);
+            set => _normals = Copy(value);
         }
 
         public Vector2[] uv
         {
-            get => (Vector2[])_uv.Clone();
-            set => _uv = value != null ? (Vector2[])value.Clone() : new Vector2[0];
+            get => Copy(_uv);
+            set => _uv = Copy(value);
         }
 
         public int[] triangles
         {
-            get => (int[])_triangles.Clone();
+            get => Copy(_triangles);
             set
             {
-                var t = value != null ? (int[])value.Clone() : new int[0];
+                var t = Copy(value);
                 foreach (int i in t)
                     if (i < 0 || i >= _vertices.Length)
                         throw new ArgumentException("Mesh.triangles: some indices are referencing out of bounds vertices");
@@ -80,40 +82,10 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             _normals = n;
         }
-
-        internal Mesh Copy()
-        {
-            return new Mesh
-            {
-                name = name, bounds = bounds, _vertices = _vertices, _normals = _normals, _uv = _uv,
-                _triangles = _triangles
-            };
-        }
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh != null && !ReferenceEquals(_meshOwner, this))
-                {
-                    sharedMesh = sharedMesh.Copy();
-                    _meshOwner = this;
-                }
-                return sharedMesh;
-            }
-            set
-            {
-                sharedMesh = value;
-                _meshOwner = this;
-            }
-        }
-
-        [NonSerialized]
-        private MeshFilter _meshOwner;
     }
 }

@@ -3,20 +3,20 @@ using System;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
     using UnityEngine.Rendering;
 
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public enum LineTextureMode { Stretch }
 
-    public enum LineAlignment { View, TransformZ }
+    public enum LineAlignment { View }
 
-    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightType { Point = 2 }
 
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightShadows { None }
 
     public class Renderer : Component
     {
@@ -46,11 +46,7 @@ namespace UnityEngine
             set => _materials = value != null ? (Material[])value.Clone() : new Material[0];
         }
 
-        public Material material
-        {
-            get => Instanced(0);
-            set => sharedMaterial = value;
-        }
+        public Material material => Instanced(0);
 
         private Material Instanced(int index)
         {
@@ -103,7 +99,6 @@ namespace UnityEngine
 
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
 
         public Transform[] bones
         {
@@ -179,7 +174,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
     }
 }

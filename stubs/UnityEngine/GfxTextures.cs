@@ -3,11 +3,11 @@ using System;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
 
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     public class Texture : Object
     {
@@ -23,7 +23,6 @@ namespace UnityEngine
         private Color32[] _pixels;
 
         public TextureFormat format { get; private set; }
-        public bool isReadable => true;
         public int applyCount { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
@@ -59,23 +58,6 @@ namespace UnityEngine
             _pixels = new Color32[width * height];
             return true;
         }
-
-        private int Index(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Repeat)
-            {
-                x = ((x % width) + width) % width;
-                y = ((y % height) + height) % height;
-            }
-            else
-            {
-                x = Math.Max(0, Math.Min(width - 1, x));
-                y = Math.Max(0, Math.Min(height - 1, y));
-            }
-            return y * width + x;
-        }
-
-        public Color GetPixel(int x, int y) => _pixels[Index(x, y)];
 
         public void SetPixel(int x, int y, Color color)
         {

@@ -28,26 +28,21 @@ namespace UnityEngine.Networking
         public override string ToString() => m_Value.ToString();
     }
 
-    // A networked object gets its net id when it first comes alive (a live instance of a networked prefab)
-    // or when NetworkServer.Spawn is called on it; templates under an inactive holder have none.
+    // A networked object gets its net id when it first comes alive (a live instance of a networked prefab);
+    // templates under an inactive holder have none.
     public sealed class NetworkIdentity : MonoBehaviour
     {
         [NonSerialized] private NetworkInstanceId m_NetId;
 
         public NetworkInstanceId netId => m_NetId;
-        public bool isServer => NetworkServer.active && !m_NetId.IsEmpty();
-        public bool hasAuthority => NetworkServer.active || !NetworkClient.active;
 
-        private void Awake() => Assign();
-
-        private void OnDestroy() => NetworkServer.objects.Remove(m_NetId);
-
-        internal void Assign()
+        private void Awake()
         {
-            if (!m_NetId.IsEmpty()) return;
             m_NetId = new NetworkInstanceId(++NetworkServer.lastId);
             NetworkServer.objects[m_NetId] = this;
         }
+
+        private void OnDestroy() => NetworkServer.objects.Remove(m_NetId);
     }
 
     public static class NetworkServer
@@ -56,41 +51,11 @@ namespace UnityEngine.Networking
         internal static readonly Dictionary<NetworkInstanceId, NetworkIdentity> objects = new Dictionary<NetworkInstanceId, NetworkIdentity>();
 
         public static bool active { get; set; }
-
-        public static void Spawn(GameObject obj)
-        {
-            NetworkIdentity id = obj ? obj.GetComponent<NetworkIdentity>() : null;
-            if (id && active) id.Assign();
-            else Debug.LogError("SpawnObject for " + (obj ? obj.name : "null") + (id ? ": NetworkServer is not active" : ": no NetworkIdentity"));
-        }
-
-        public static void Destroy(GameObject obj) => Object.Destroy(obj);
-        public static GameObject FindLocalObject(NetworkInstanceId netId) => objects.TryGetValue(netId, out NetworkIdentity id) && id ? id.gameObject : null;
     }
 
     public static class NetworkClient
     {
         public static bool active { get; set; }
-    }
-
-    public class NetworkBehaviour : MonoBehaviour
-    {
-        public NetworkIdentity netIdentity => GetComponent<NetworkIdentity>();
-        public NetworkInstanceId netId => netIdentity ? netIdentity.netId : new NetworkInstanceId(0);
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
-        public bool hasAuthority => !netIdentity || netIdentity.hasAuthority;
-    }
-
-    public abstract class MessageBase
-    {
-        public virtual void Serialize(NetworkWriter writer)
-        {
-        }
-
-        public virtual void Deserialize(NetworkReader reader)
-        {
-        }
     }
 
     public class NetworkWriter
@@ -107,10 +72,7 @@ namespace UnityEngine.Networking
         public void Write(byte v) => w.Write(v);
         public void Write(bool v) => w.Write(v);
         public void Write(int v) => w.Write(v);
-        public void Write(uint v) => w.Write(v);
-        public void Write(float v) => w.Write(v);
         public void Write(NetworkInstanceId v) => w.Write(v.Value);
-        public void Write(MessageBase msg) => msg.Serialize(this);
 
         public void Write(Vector3 v)
         {
@@ -132,30 +94,7 @@ namespace UnityEngine.Networking
         public byte ReadByte() => r.ReadByte();
         public bool ReadBoolean() => r.ReadBoolean();
         public int ReadInt32() => r.ReadInt32();
-        public uint ReadUInt32() => r.ReadUInt32();
-        public float ReadSingle() => r.ReadSingle();
         public Vector3 ReadVector3() => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(r.ReadUInt32());
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SyncVarAttribute : Attribute
-    {
-        public string hook;
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class ServerAttribute : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class CommandAttribute : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class ClientRpcAttribute : Attribute
-    {
     }
 }

@@ -6,9 +6,9 @@ namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemSimulationSpace { Local, World }
 
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, ConeVolume = 8, Circle = 10 }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, ConeVolume = 8, Circle = 10 }
 
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
 
@@ -43,12 +43,7 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
 
-        public bool isPlaying => _playing || (!_started && S.playOnAwake);
-
-        public int particleCount
-        {
-            get => _particles.Count;
-        }
+        public int particleCount => _particles.Count;
 
         public void Play(bool withChildren = true)
         {
@@ -74,22 +69,10 @@ namespace UnityEngine
             if (withChildren) ForChildren(p => p.Stop(false, stopBehavior));
         }
 
-        public void Clear(bool withChildren = true)
-        {
-            _particles.Clear();
-            if (withChildren) ForChildren(p => p.Clear(false));
-        }
-
         private void ForChildren(Action<ParticleSystem> action)
         {
             foreach (var p in GetComponentsInChildren<ParticleSystem>(true))
                 if (!ReferenceEquals(p, this)) action(p);
-        }
-
-        public void Emit(int count)
-        {
-            GfxTicker.Ensure();
-            for (int i = 0; i < count; i++) Spawn(null);
         }
 
         public void Emit(EmitParams emitParams, int count)
@@ -158,11 +141,10 @@ namespace UnityEngine
                 startSize = s.startSize.Evaluate(t, Rand()),
                 startColor = s.startColor.Evaluate(t, Rand())
             };
-            if (ep.HasValue)
+            if (ep.HasValue && ep.Value.positionSet)
             {
                 var e = ep.Value;
-                if (e.positionSet) p.position = e.applyShapeToPosition ? p.position + e.position : e.position;
-                if (e.velocitySet) p.velocity = e.velocity;
+                p.position = e.applyShapeToPosition ? p.position + e.position : e.position;
             }
             p.remainingLifetime = p.startLifetime;
             _particles.Add(p);
@@ -257,7 +239,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem ps) => _ps = ps;
             public bool enabled { get => _ps.S.emissionEnabled; set => _ps.S.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => _ps.S.rateOverTime; set => _ps.S.rateOverTime = value; }
-            public int burstCount => _ps.S.bursts.Count;
             public void SetBursts(Burst[] bursts) => _ps.S.bursts = new List<Burst>(bursts ?? new Burst[0]);
         }
 
@@ -293,10 +274,7 @@ namespace UnityEngine
             private float _min, _max, _multiplier;
             public ParticleSystemCurveMode mode { get; set; }
             public AnimationCurve curve { get; set; }
-            public float constant { get => _max; set => _max = value; }
-            public float constantMin { get => _min; set => _min = value; }
             public float constantMax { get => _max; set => _max = value; }
-            public float curveMultiplier { get => _multiplier; set => _multiplier = value; }
 
             public MinMaxCurve(float constant) : this()
             {
@@ -337,7 +315,6 @@ namespace UnityEngine
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
             public Gradient gradient { get; set; }
-            public Color color { get => colorMax; set => colorMax = value; }
 
             public MinMaxGradient(Color color) : this()
             {
@@ -390,11 +367,10 @@ namespace UnityEngine
 
         public struct EmitParams
         {
-            private Vector3 _position, _velocity;
-            internal bool positionSet, velocitySet;
+            private Vector3 _position;
+            internal bool positionSet;
             public bool applyShapeToPosition { get; set; }
             public Vector3 position { get => _position; set { _position = value; positionSet = true; } }
-            public Vector3 velocity { get => _velocity; set { _velocity = value; velocitySet = true; } }
         }
     }
 }

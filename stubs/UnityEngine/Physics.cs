@@ -1,7 +1,6 @@
-// Stand-in for the engine's physics (UnityEngine.Physics, colliders, Rigidbody, joints): real ray, sphere-sweep
-// and overlap queries against box, sphere and capsule colliders with layer masks and trigger rules; a body that
-// is not kinematic falls and moves with its velocity until it meets a solid collider.
-using System;
+// Stand-in for the engine's physics (UnityEngine.Physics, colliders, Rigidbody, joints): real ray queries against
+// box, sphere and capsule colliders with layer masks and trigger rules; a body that is not kinematic falls and
+// moves with its velocity until it meets a solid collider.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -20,8 +19,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     public static class Physics
@@ -41,14 +38,14 @@ namespace UnityEngine
             return colliders.ToArray().Where(c => c.Live && (mask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger));
         }
 
-        // Every collider the ray (radius 0) or swept sphere meets within maxDistance, nearest first.
-        private static RaycastHit[] Sweep(Vector3 origin, Vector3 direction, float radius, float maxDistance, int mask, QueryTriggerInteraction q)
+        // Every collider the ray meets within maxDistance, nearest first.
+        private static RaycastHit[] Sweep(Vector3 origin, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction q)
         {
             var hits = new List<RaycastHit>();
             Vector3 d = direction.normalized;
             foreach (Collider c in d.sqrMagnitude > 0.5f ? Candidates(mask, q) : new Collider[0])
             {
-                if (c.Cast(origin, d, radius, out float t, out Vector3 n) && t <= maxDistance) hits.Add(new RaycastHit { point = origin + d * t - n * radius, normal = n, distance = t, collider = c });
+                if (c.Cast(origin, d, out float t, out Vector3 n) && t <= maxDistance) hits.Add(new RaycastHit { point = origin + d * t, normal = n, distance = t, collider = c });
             }
             return hits.OrderBy(h => h.distance).ToArray();
         }
@@ -59,11 +56,9 @@ namespace UnityEngine
             return hits.Length > 0;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) => First(Sweep(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) => First(Sweep(origin, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) => Sweep(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) => First(Sweep(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = Global) => Candidates(layerMask, queryTriggerInteraction).Where(c => (c.Closest(position) - position).sqrMagnitude <= radius * radius).ToArray();
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = Global) => Sweep(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
 
         internal static void Step(float dt)
         {
@@ -72,7 +67,7 @@ namespace UnityEngine
                 rb.velocity += rb.useGravity ? gravity * dt : Vector3.zero;
                 Vector3 move = rb.velocity * dt, from = rb.transform.position;
                 if (move.sqrMagnitude < 1e-14f) continue;
-                RaycastHit block = Sweep(from, move, 0f, move.magnitude, AllLayers, QueryTriggerInteraction.Ignore).FirstOrDefault(h => h.collider.attachedRigidbody != rb);
+                RaycastHit block = Sweep(from, move, move.magnitude, AllLayers, QueryTriggerInteraction.Ignore).FirstOrDefault(h => h.collider.attachedRigidbody != rb);
                 rb.transform.position = block.collider ? block.point + block.normal * 0.001f : from + move;
                 if (block.collider) rb.velocity = Vector3.zero;
             }
@@ -107,16 +102,14 @@ namespace UnityEngine
             Physics.colliders.Remove(this);
         }
 
-        // Sweeps a sphere of the given radius (0: a ray) from o along unit d; t is the distance at first contact.
-        // A sweep that starts inside or overlapping the collider does not hit it, as in the engine.
-        internal virtual bool Cast(Vector3 o, Vector3 d, float radius, out float t, out Vector3 normal)
+        // Casts a ray from o along unit d; t is the distance at first contact.
+        // A ray that starts inside the collider does not hit it, as in the engine.
+        internal virtual bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 normal)
         {
             t = 0f;
             normal = Vector3.zero;
             return false;
         }
-
-        internal virtual Vector3 Closest(Vector3 p) => transform.position;
 
         internal static bool SphereHit(Vector3 o, Vector3 d, Vector3 c, float r, out float t, out Vector3 normal)
         {
@@ -136,8 +129,7 @@ namespace UnityEngine
 
         private Vector3 C => transform.TransformPoint(center);
         private float R => radius * Mathf.Max(Mathf.Abs(transform.lossyScale.x), Mathf.Max(Mathf.Abs(transform.lossyScale.y), Mathf.Abs(transform.lossyScale.z)));
-        internal override bool Cast(Vector3 o, Vector3 d, float r, out float t, out Vector3 normal) => SphereHit(o, d, C, R + r, out t, out normal);
-        internal override Vector3 Closest(Vector3 p) => (p - C).magnitude <= R ? p : C + (p - C).normalized * R;
+        internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 normal) => SphereHit(o, d, C, R, out t, out normal);
     }
 
     public class CapsuleCollider : Collider
@@ -160,18 +152,10 @@ namespace UnityEngine
 
         private static Vector3 OnSegment(Vector3 p, Vector3 a, Vector3 b) => (b - a).sqrMagnitude < 1e-12f ? a : a + (b - a) * Mathf.Clamp01(Vector3.Dot(p - a, b - a) / (b - a).sqrMagnitude);
 
-        internal override Vector3 Closest(Vector3 p)
-        {
-            Segment(out Vector3 p0, out Vector3 p1, out float r);
-            Vector3 q = OnSegment(p, p0, p1);
-            return (p - q).magnitude <= r ? p : q + (p - q).normalized * r;
-        }
-
         // The side of the cylinder first, then the two end spheres.
-        internal override bool Cast(Vector3 o, Vector3 d, float extra, out float t, out Vector3 normal)
+        internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 normal)
         {
             Segment(out Vector3 p0, out Vector3 p1, out float r);
-            r += extra;
             t = float.MaxValue;
             normal = Vector3.zero;
             if ((o - OnSegment(o, p0, p1)).sqrMagnitude <= r * r) return false;
@@ -204,14 +188,8 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
 
-        internal override Vector3 Closest(Vector3 p)
-        {
-            Vector3 l = transform.InverseTransformPoint(p), c = Vector3.Min(Vector3.Max(l, center - size * 0.5f), center + size * 0.5f);
-            return c == l ? p : transform.TransformPoint(c);
-        }
-
-        // Slab test in the box's own space; a swept sphere grows the box by its radius (square corners).
-        internal override bool Cast(Vector3 o, Vector3 d, float radius, out float t, out Vector3 normal)
+        // Slab test in the box's own space.
+        internal override bool Cast(Vector3 o, Vector3 d, out float t, out Vector3 normal)
         {
             t = float.MinValue;
             normal = Vector3.zero;
@@ -220,7 +198,7 @@ namespace UnityEngine
             int axis = -1;
             for (int i = 0; i < 3; i++)
             {
-                float h = size[i] * 0.5f + (s[i] != 0f ? radius / Mathf.Abs(s[i]) : 0f), mn = center[i] - h - lo[i], mx = center[i] + h - lo[i];
+                float h = size[i] * 0.5f, mn = center[i] - h - lo[i], mx = center[i] + h - lo[i];
                 if (Mathf.Abs(ld[i]) < 1e-12f)
                 {
                     if (mn > 0f || mx < 0f) return false;

@@ -6,8 +6,7 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Midline = 4610, Capline = 8706
+        TopLeft = 257, Bottom = 1026
     }
 
     public class TMP_FontAsset : UnityEngine.Object
@@ -22,7 +21,6 @@ namespace TMPro
 
         public virtual string text { get => _text; set => _text = value ?? ""; }
         public TMP_FontAsset font { get; set; }
-        public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; }
         public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }

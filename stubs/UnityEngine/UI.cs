@@ -54,8 +54,6 @@ namespace UnityEngine.UI
 
         public virtual Color color { get => _color; set => _color = value; }
         public virtual bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public abstract class MaskableGraphic : Graphic
@@ -65,10 +63,5 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public Sprite sprite { get; set; }
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
     }
 }
