@@ -1,7 +1,6 @@
 // Stand-in for R2API's ContentAddition and its content pack provider: collects what mods add and hands it to the game as one content pack.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using EntityStates;
 using R2API.ContentManagement;
 using RoR2;
@@ -13,14 +12,7 @@ namespace R2API
 {
     public static class ContentAddition
     {
-        internal static readonly List<GameObject> Bodies = new List<GameObject>();
-        internal static readonly List<GameObject> Masters = new List<GameObject>();
-        internal static readonly List<GameObject> Projectiles = new List<GameObject>();
-        internal static readonly List<SurvivorDef> Survivors = new List<SurvivorDef>();
-        internal static readonly List<BuffDef> Buffs = new List<BuffDef>();
-        internal static readonly List<SkillDef> Skills = new List<SkillDef>();
-        internal static readonly List<SkillFamily> Families = new List<SkillFamily>();
-        internal static readonly List<Type> States = new List<Type>();
+        internal static readonly ContentPack Pack = new ContentPack();
         internal static bool PackBuilt;
 
         static ContentAddition()
@@ -30,51 +22,51 @@ namespace R2API
 
         public static bool AddBody(GameObject bodyPrefab)
         {
-            return bodyPrefab && bodyPrefab.GetComponent<CharacterBody>() && Add(Bodies, bodyPrefab);
+            return bodyPrefab && bodyPrefab.GetComponent<CharacterBody>() && Add(Pack.bodyPrefabs, bodyPrefab);
         }
 
         public static bool AddMaster(GameObject masterPrefab)
         {
-            return masterPrefab && masterPrefab.GetComponent<CharacterMaster>() && Add(Masters, masterPrefab);
+            return masterPrefab && masterPrefab.GetComponent<CharacterMaster>() && Add(Pack.masterPrefabs, masterPrefab);
         }
 
         public static bool AddProjectile(GameObject projectilePrefab)
         {
-            return projectilePrefab && Add(Projectiles, projectilePrefab);
+            return projectilePrefab && Add(Pack.projectilePrefabs, projectilePrefab);
         }
 
         public static bool AddSurvivorDef(SurvivorDef survivorDef)
         {
-            return survivorDef && Add(Survivors, survivorDef);
+            return survivorDef && Add(Pack.survivorDefs, survivorDef);
         }
 
         public static bool AddBuffDef(BuffDef buffDef)
         {
-            return buffDef && Add(Buffs, buffDef);
+            return buffDef && Add(Pack.buffDefs, buffDef);
         }
 
         public static bool AddSkillDef(SkillDef skillDef)
         {
-            return skillDef && Add(Skills, skillDef);
+            return skillDef && Add(Pack.skillDefs, skillDef);
         }
 
         public static bool AddSkillFamily(SkillFamily skillFamily)
         {
-            return skillFamily && Add(Families, skillFamily);
+            return skillFamily && Add(Pack.skillFamilies, skillFamily);
         }
 
         public static SerializableEntityStateType AddEntityState(Type entityStateType, out bool wasAdded)
         {
             wasAdded = entityStateType != null && !entityStateType.IsAbstract
-                && typeof(EntityState).IsAssignableFrom(entityStateType) && Add(States, entityStateType);
+                && typeof(EntityState).IsAssignableFrom(entityStateType) && Add(Pack.entityStateTypes, entityStateType);
             return new SerializableEntityStateType(entityStateType);
         }
 
-        private static bool Add<T>(List<T> list, T item)
+        private static bool Add<T>(NamedAssetCollection<T> collection, T item)
         {
-            if (PackBuilt || list.Contains(item))
+            if (PackBuilt || Array.IndexOf(collection.ToArray(), item) >= 0)
                 return false;
-            list.Add(item);
+            collection.Add(new[] { item });
             return true;
         }
     }
@@ -95,15 +87,7 @@ namespace R2API.ContentManagement
         public IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args)
         {
             ContentAddition.PackBuilt = true;
-            ContentPack pack = args.output;
-            pack.bodyPrefabs.Add(ContentAddition.Bodies.ToArray());
-            pack.masterPrefabs.Add(ContentAddition.Masters.ToArray());
-            pack.projectilePrefabs.Add(ContentAddition.Projectiles.ToArray());
-            pack.survivorDefs.Add(ContentAddition.Survivors.ToArray());
-            pack.buffDefs.Add(ContentAddition.Buffs.ToArray());
-            pack.skillDefs.Add(ContentAddition.Skills.ToArray());
-            pack.skillFamilies.Add(ContentAddition.Families.ToArray());
-            pack.entityStateTypes.Add(ContentAddition.States.ToArray());
+            ContentPack.Copy(ContentAddition.Pack, args.output);
             args.ReportProgress(1f);
             yield break;
         }
