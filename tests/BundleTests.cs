@@ -53,7 +53,7 @@ namespace ChamberMod.Tests
             Assert.Equal("idrsChamber", characterModel.itemDisplayRuleSet.name);
             Assert.Equal(new[] { "ChamberHeadhunter", "ChamberLobbyCard", "TP_Deadeye_S0_Skelmesh.000", "TP_Deadeye_S0_Skelmesh.002", "TP_Deadeye_S0_Skelmesh.003" },
                 characterModel.baseRendererInfos.Select(i => i.renderer.name));
-            Assert.All(characterModel.baseRendererInfos, i => Assert.Equal("Hopoo Games/Deferred/Standard", i.defaultMaterial.shader.name));
+            Assert.All(characterModel.baseRendererInfos, i => Assert.Equal("HGStandard", i.defaultMaterial.shader.name));
             Assert.False(Find(model, "TP_Deadeye_S0_Skelmesh.001").GetComponent<Renderer>().enabled);
             Assert.False(Find(model, "ChamberTourDeForce").gameObject.activeSelf);
             HurtBoxGroup hurtBoxes = model.GetComponent<HurtBoxGroup>();

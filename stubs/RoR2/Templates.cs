@@ -51,7 +51,7 @@ namespace RoR2
             holder.SetActive(false);
             Object.DontDestroyOnLoad(holder);
 
-            commandoMaterial = new Material(Shader.Find("Hopoo Games/Deferred/Standard")) { name = "matCommandoDualies" };
+            commandoMaterial = new Material(Shader.Find("HGStandard")) { name = "matCommandoDualies" };
             Addressables.Register(CommandoMaterialKey, commandoMaterial);
 
             standardCamera = CameraParams("ccpStandard", 60f, new Vector3(0f, 0f, -8f), 0f);
