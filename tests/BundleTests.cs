@@ -65,7 +65,7 @@ namespace ChamberMod.Tests
             Assert.Same(hurtBoxes.mainHurtBox.transform, locator.FindChild("MainHurtBox"));
             Assert.Same(model.gameObject, model.GetComponent<ModelSkinController>().skins.Single().rootObject);
             Assert.Equal(11, model.GetComponent<RagdollController>().bones.Length);
-            Assert.Equal("Play_player_footstep", model.GetComponent<FootstepHandler>().baseFootstepString);
+            Assert.Equal("footstep", model.GetComponent<FootstepHandler>().baseFootstepString);
             Assert.True(model.GetComponent<ChamberModelProbe>());
             Assert.Same(model.GetComponent<Animator>(), body.GetComponent<CharacterDirection>().modelAnimator);
             Assert.Same(body.transform, body.GetComponent<CharacterBody>().aimOriginTransform.parent);

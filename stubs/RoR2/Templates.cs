@@ -263,8 +263,8 @@ namespace RoR2
             };
             if (commando) characterModel.itemDisplayRuleSet = CommandoDisplayRules(model.transform);
             FootstepHandler footsteps = model.AddComponent<FootstepHandler>();
-            footsteps.baseFootstepString = "Play_player_footstep";
-            footsteps.sprintFootstepOverrideString = "Play_player_footstep_sprint";
+            footsteps.baseFootstepString = "footstep";
+            footsteps.sprintFootstepOverrideString = "footstep_sprint";
             footsteps.enableFootstepDust = true;
             return body;
         }
