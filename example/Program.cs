@@ -13,8 +13,8 @@ namespace ChamberExample
 {
     public static class Program
     {
-        // The loader loads the plugins beside this program, the game loads and a run starts with
-        // Chamber; the tests start their world the same way.
+        // The loader loads the plugins beside this program, the game loads, Chamber is picked in the
+        // lobby and a run starts with it; the tests start their world the same way.
         public static CharacterMaster StartSession(string pluginFolder)
         {
             string game = Path.Combine(pluginFolder, "game");
@@ -30,6 +30,8 @@ namespace ChamberExample
             BepInEx.Bootstrap.Chainloader.Start(game, pluginFolder);
             ContentManager.collectContentPackProviders += add => add(new ItemContent("example.deadeye", "Deadeye", "ITEM_DEADEYE_NAME"));
             GameHost.LoadGame();
+            GameHost.PickSurvivor("Chamber");
+            EngineLoop.RunFrames(120);
 
             CharacterMaster player = GameHost.StartRun("ChamberBody");
             EngineLoop.RunFrames(2);

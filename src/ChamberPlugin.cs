@@ -211,11 +211,12 @@ namespace ChamberMod
             // renderers. Anything else is destroyed before it can be attached to the body prefab.
             if (!animator || !animator.avatar || !animator.avatar.isValid || !animator.runtimeAnimatorController || renderers.Length != 4)
             {
-                UnityEngine.Object.DestroyImmediate(chamberModel);
-                throw new InvalidOperationException("Chamber prefab validation failed (animator=" + (bool)animator +
+                var failure = new InvalidOperationException("Chamber prefab validation failed (animator=" + (bool)animator +
                     ", avatar=" + (animator && animator.avatar ? animator.avatar.name : "none") +
                     ", controller=" + (animator && animator.runtimeAnimatorController ? animator.runtimeAnimatorController.name : "none") +
                     ", " + string.Format("skinnedRenderers={0})", renderers.Length));
+                UnityEngine.Object.DestroyImmediate(chamberModel);
+                throw failure;
             }
 
             CharacterModel characterModel = chamberModel.GetComponent<CharacterModel>();

@@ -36,7 +36,7 @@ namespace ChamberMod.Tests
         static object Filter(string mesh) => new { type = "MeshFilter", mesh };
 
         // The bundle's JSON; skinned sets how many skinned renderers the model has, kits which kit prefabs it holds.
-        public static string Bundle(int skinned = 4, int kits = 5)
+        public static string Bundle(int skinned = 4, int kits = 5, bool validAvatar = true)
         {
             var bones = new List<(string name, string parent, float[] pos)> { ("Root", "TP_Deadeye_S0_Skelmesh.ao", new float[3]), ("Pelvis", "Root", new[] { 0f, 1f, 0f }) };
             string prev = "Pelvis";
@@ -91,7 +91,7 @@ namespace ChamberMod.Tests
                 textures = new[] { new { name = "texBody", width = 8, height = 8, color = new[] { 0.5, 0.4, 0.3, 1 } } },
                 materials = new[] { new { name = "matBody", textures = new { _MainTex = "texBody" } }, new { name = "matGun", textures = new { _MainTex = "texBody" } } },
                 meshes = new[] { new { name = "meshBody", center = new[] { 0, 1, 0.0 }, size = new[] { 0.6, 1.8, 0.4 } }, new { name = "meshGun", center = new[] { 0, 0, 0.3 }, size = new[] { 0.06, 0.1, 0.8 } } },
-                avatars = new[] { new { name = "ChamberAvatar" } },
+                avatars = new[] { new { name = "ChamberAvatar", valid = validAvatar } },
                 controllers = new object[]
                 {
                     new { name = "ChamberController", parameters = new[] { "aimYaw", "aimPitch" }.Select(p => new { name = p, type = "Float" }).ToArray(),

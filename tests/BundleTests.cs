@@ -141,25 +141,27 @@ namespace ChamberMod.Tests
         [Fact]
         public void LobbyDisplayPlaysTheMontage()
         {
-            GameObject display = Object.Instantiate(SurvivorCatalog.FindSurvivorDef("Chamber").displayPrefab, new Vector3(50f, 0f, 50f), Quaternion.identity);
+            int before;
+            lock (world.Lines) before = world.Lines.Count;
+            GameObject display = GameHost.PickSurvivor("Chamber");
             try
             {
                 EngineLoop.RunFrames(100);
                 Assert.StartsWith("Vfx_Deadeye_Rifle_ADS_CS_Parts", Find(display.transform, "VfxFrameRifle").GetChild(0).name);
                 Assert.True(Find(display.transform, "ChamberHeadhunter").GetComponent<Renderer>().forceRenderingOff);
                 Assert.False(Find(display.transform, "ChamberLobbyCard").gameObject.activeSelf);
-                Assert.True(world.Logged("lobby shot from RifleMuzzleTip"));
+                lock (world.Lines) Assert.Contains(world.Lines.Skip(before), l => l.Contains("lobby shot from RifleMuzzleTip"));
             }
             finally { Object.Destroy(display); }
         }
 
         // The provider as the game runs it, on a bundle file of its own; returns the progress reported.
-        private static float Load(string file, string json, List<string> attached)
+        private static float Load(string file, string json, List<string> attached, System.Action<GameObject> onModel = null)
         {
             string path = Path.Combine(World.Plugins, "bundles", file);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             if (json != null) File.WriteAllText(path, json);
-            var provider = new ChamberContentProvider(Log, path, m => attached.Add(m.name), (name, kit) => attached.Add(name));
+            var provider = new ChamberContentProvider(Log, path, onModel ?? (m => attached.Add(m.name)), (name, kit) => attached.Add(name));
             var args = new LoadStaticContentAsyncArgs();
             for (var stage = provider.LoadStaticContentAsync(args); stage.MoveNext();) { }
             return args.progress;
@@ -178,6 +180,13 @@ namespace ChamberMod.Tests
             Assert.True(world.Logged("prefab validation failed: model=True, animator=True, avatar=ChamberAvatar, controller=ChamberController, skinnedRenderers=3", "Error"));
             Assert.Empty(attached);
             Assert.Same(lobby, ChamberContentProvider.LobbyController);
+
+            // the plugin's model swap refuses an avatar that is not valid, and names it
+            var swap = (System.Action<GameObject>)System.Delegate.CreateDelegate(typeof(System.Action<GameObject>),
+                Object.FindObjectsOfType<ChamberPlugin>().Single(), "ApplyChamberModel");
+            Assert.Equal(1f, Load("badavatar", World.Bundle(validAvatar: false), attached, swap));
+            Assert.True(world.Logged("Chamber prefab validation failed (animator=True, avatar=ChamberAvatar, controller=ChamberController, skinnedRenderers=4)", "Error"));
+            Assert.Empty(attached);
 
             Assert.Equal(1f, Load("fourkits", World.Bundle(kits: 4), attached));
             Assert.Equal(new[] { "ChamberModel", "ChamberTrap", "ChamberAnchor", "ChamberAnchorMarker", "ChamberRangeRing" }, attached);

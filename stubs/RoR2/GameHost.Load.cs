@@ -1,9 +1,11 @@
-// Stand-in for the game's start-up (RoR2): the console, the content load that builds the catalogs, the language folders, RoR2Application.onLoad, and the HUD of a run.
+// Stand-in for the game's start-up (RoR2): the console, the content load that builds the catalogs, the language folders, the post-processing scan for its effect types, RoR2Application.onLoad, and the HUD of a run.
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using RoR2.ContentManagement;
 using RoR2.UI;
 using UnityEngine;
+using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.UI;
 
 namespace RoR2
@@ -54,6 +56,10 @@ namespace RoR2
             var packs = ContentManager.LoadContentPacks(new BaseGameContent());
             BuildCatalogs(packs);
             Language.CollectLanguages();
+            // The post-processing stack looks through every loaded type for its effect settings.
+            System.Type[] types = RuntimeUtilities.GetAllAssemblyTypes().ToArray();
+            int effects = types.Count(t => t.IsSubclassOf(typeof(PostProcessEffectSettings)) && !t.IsAbstract);
+            Debug.Log($"Post-processing: {types.Length} loaded types scanned, {effects} effect types");
             Debug.Log($"Game loaded: {packs.Count} content packs, {BodyCatalog.bodyCount} bodies, {SurvivorCatalog.survivorCount} survivors, {ItemCatalog.itemCount} items");
             RoR2Application.onLoad?.Invoke();
         }

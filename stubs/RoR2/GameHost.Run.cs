@@ -1,4 +1,4 @@
-// Stand-in for the game's run start (RoR2): a flat stage, the local player's master and body, the camera, monsters. Host entry points for the example and the tests.
+// Stand-in for the game's character select and run start (RoR2): the lobby's survivor display, a flat stage, the local player's master and body, the camera, monsters. Host entry points for the example and the tests.
 using System;
 using RoR2.Projectile;
 using UnityEngine;
@@ -8,9 +8,25 @@ namespace RoR2
 {
     public static partial class GameHost
     {
+        private static GameObject lobby;
+
+        // Picking a survivor in the lobby shows its display prefab on the stand, in place of the last pick's; returns the display.
+        public static GameObject PickSurvivor(string survivorName)
+        {
+            SurvivorDef survivor = SurvivorCatalog.FindSurvivorDef(survivorName);
+            if (!survivor) throw new InvalidOperationException("No survivor named " + survivorName);
+            if (!lobby) lobby = new GameObject("Lobby");
+            foreach (Transform shown in lobby.transform) UnityEngine.Object.Destroy(shown.gameObject);
+            GameObject display = UnityEngine.Object.Instantiate(survivor.displayPrefab, lobby.transform, false);
+            Debug.Log($"Lobby: {survivorName} picked, display {survivor.displayPrefab.name}");
+            return display;
+        }
+
         // Builds a flat stage, starts a solo host run with the local player on the given body, and returns the player's master.
+        // The lobby is left.
         public static CharacterMaster StartRun(string bodyName)
         {
+            if (lobby) UnityEngine.Object.Destroy(lobby);
             Templates.Ensure();
             NetworkServer.active = true;
             NetworkClient.active = true;

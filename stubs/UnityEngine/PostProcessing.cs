@@ -1,4 +1,4 @@
-// Stand-in for the post-processing stack's RuntimeUtilities (UnityEngine.Rendering.PostProcessing): the cached scan of every loaded assembly's types.
+// Stand-in for the post-processing stack's RuntimeUtilities (UnityEngine.Rendering.PostProcessing): the cached scan of every loaded assembly's types, and the base of the effect settings it looks for.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -6,6 +6,10 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine.Rendering.PostProcessing
 {
+    public abstract class PostProcessEffectSettings : ScriptableObject
+    {
+    }
+
     public static class RuntimeUtilities
     {
         private static IEnumerable<Type> m_AssemblyTypes;
