@@ -10,7 +10,7 @@ namespace RoR2
     {
         private static GameObject lobby;
 
-        // Picking a survivor in the lobby shows its display prefab on the stand, in place of the last pick's; returns the display.
+        // Picking a survivor in the lobby shows its display prefab there, in place of the last pick's; returns the display.
         public static GameObject PickSurvivor(string survivorName)
         {
             SurvivorDef survivor = SurvivorCatalog.FindSurvivorDef(survivorName);
