@@ -678,6 +678,8 @@ namespace ChamberMod
                 quad.SetActive(false);
                 return quad.transform;
             }
+            // A restarted montage builds them again, so the last run's rings and material go first.
+            if (ringA != null) { Destroy(ringA.GetComponent<Renderer>().sharedMaterial); Destroy(ringA.gameObject); Destroy(ringB.gameObject); }
             ringA = Ring("ChamberCardRingA");
             ringB = Ring("ChamberCardRingB");
         }

@@ -55,7 +55,7 @@ namespace ChamberMod
                     // the head's sphere is centred between the eyes when the rig has them
                     var sphere = t.gameObject.AddComponent<SphereCollider>();
                     sphere.radius = part.radius * upright;
-                    if (byName.TryGetValue("L_Eyeball", out var leftEye) && byName.TryGetValue("R_Eyeball", out var rightEye))
+                    if (part.to == null && byName.TryGetValue("L_Eyeball", out var leftEye) && byName.TryGetValue("R_Eyeball", out var rightEye))
                     {
                         sphere.center = t.InverseTransformPoint((leftEye.position + rightEye.position) * 0.5f);
                     }

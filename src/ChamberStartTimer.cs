@@ -40,15 +40,16 @@ namespace ChamberMod
 
         public void LogEvent(object sender, LogEventArgs eventArgs)
         {
-            var now = offset + clock.Elapsed.TotalSeconds;
             // long lines are cut to 200 characters so a large log entry doesn't slow the
             // writes being timed
             var data = eventArgs.Data?.ToString() ?? string.Empty;
             lock (writer)
             {
+                // read and kept under the lock, so each gap is to the line written just before
+                var now = offset + clock.Elapsed.TotalSeconds;
                 writer.WriteLine($"{now,7:F2} {now - last,6:F2}  {eventArgs.Source.SourceName}: {(data.Length > 200 ? data.Substring(0, 200) : data)}");
+                last = now;
             }
-            last = now;
         }
 
         public void Dispose()

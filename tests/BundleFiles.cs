@@ -80,6 +80,8 @@ namespace ChamberMod.Tests
             {
                 Node("ChamberModel", null, new[] { new { type = "Animator", avatar = "ChamberAvatar", controller = "ChamberController" } }, model),
                 Node("Vfx_Deadeye_Rifle_ADS_CS_Parts", null, new[] { new { type = "ParticleSystem", duration = 1, lifetime = 1, material = "matGun" } }, null),
+                Node("Vfx_DE_TP_Card_CS_VFX", null, new[] { new { type = "ParticleSystem", duration = 1, lifetime = 1, material = "matGun" } }, null),
+                Node("Vfx_Deadeye_HeadTattoo_BurnIn", null, null, new[] { Node("Topo", null, new[] { Renderer("matGun") }, null) }),
             };
             foreach (string kit in new[] { "ChamberTrap", "ChamberAnchor", "ChamberAnchorMarker", "ChamberRangeRing", "ChamberSlowFieldVisual" }.Take(kits))
                 prefabs.Add(Node(kit, null, new[] { Filter("meshGun"), Renderer("matGun") }, null));

@@ -151,6 +151,14 @@ namespace ChamberMod.Tests
                 Assert.True(Find(display.transform, "ChamberHeadhunter").GetComponent<Renderer>().forceRenderingOff);
                 Assert.False(Find(display.transform, "ChamberLobbyCard").gameObject.activeSelf);
                 lock (world.Lines) Assert.Contains(world.Lines.Skip(before), l => l.Contains("lobby shot from RifleMuzzleTip"));
+
+                // the card's rings sweep once a montage; a restarted montage keeps one pair
+                int Rings() => display.GetComponentsInChildren<Transform>(true).Count(t => t.name == "ChamberCardRingA");
+                EngineLoop.RunFrames(420);
+                Assert.Equal(1, Rings());
+                display.GetComponentInChildren<ChamberLobbyFx>().GetComponent<Animator>().Play("LobbyShot1", 0, 0f);
+                EngineLoop.RunFrames(520);
+                Assert.Equal(1, Rings());
             }
             finally { Object.Destroy(display); }
         }

@@ -243,10 +243,12 @@ namespace ChamberMod.Tests
             EngineLoop.RunFrames(60);
             Go(at + new Vector3(0f, 0f, -150f));                  // 130 m from the anchor
             Assert.Contains("out_range_teleport", Played);
+            Assert.Same(ChamberKitSkills.Rendezvous, slot.skillDef);       // the active icon goes out with the range
             P.Press(ref In.skill3, In, 10);
             Assert.Single(Lines("Rendezvous: OutOfRange"));
             Go(at + new Vector3(0f, 0f, -100f));
             Assert.Contains("in_range_teleport", Played);
+            Assert.Same(ChamberKitSkills.RendezvousActive, slot.skillDef);
             TeleportHelper.TeleportBody(Me, at + new Vector3(0f, 8f, -100f), false);
             P.Press(ref In.skill3, In, 10);
             Assert.Single(Lines("Rendezvous: NotGrounded"));

@@ -37,6 +37,8 @@ namespace ChamberMod.Skills
                 // A positive edge means the body stepped inside the range, a negative one that it
                 // left; 0 means no crossing this tick.
                 if (edge != 0) ChamberAudio.PlayAtBody(edge > 0 ? "in_range_teleport" : "out_range_teleport", body);
+                // The active icon follows the same crossing: off out of range, back on in range.
+                if (edge != 0) SetIconOverride(Logic.ShowActiveIcon);
             }
         }
 
@@ -84,7 +86,7 @@ namespace ChamberMod.Skills
             if (held) ChamberKitEvents.RaiseAnchorCleared(GetComponent<CharacterBody>());
         }
 
-        /// <summary>Swap the utility icon while an anchor is held (Forgive's trick).</summary>
+        /// <summary>Swap the utility icon while an anchor is held and in range (Forgive's trick).</summary>
         public void SetIconOverride(bool on)
         {
             SkillLocator locator = GetComponent<SkillLocator>();

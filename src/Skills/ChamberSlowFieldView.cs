@@ -90,7 +90,11 @@ namespace ChamberMod.Skills
         /// <summary>
         /// The end sound also plays when the view is destroyed early, such as on scene unload.
         /// </summary>
-        void OnDestroy() =>
+        void OnDestroy()
+        {
+            // the material copy made at spawn goes with the view
+            if (_fade) Destroy(_fade);
             ChamberAudio.FieldEnded(transform.position);
+        }
     }
 }

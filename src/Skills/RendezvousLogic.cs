@@ -13,7 +13,7 @@ namespace ChamberMod.Skills
 
         public bool HasAnchor { get; private set; }
         public float LockoutLeft { get; private set; }
-        public bool ShowActiveIcon => HasAnchor;
+        public bool ShowActiveIcon => HasAnchor && _inRange;
         public bool Locked => LockoutLeft > 0f;
 
         // hysteresis: in range at the anchor radius, out only past it plus the margin
