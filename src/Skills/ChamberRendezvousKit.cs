@@ -36,9 +36,12 @@ namespace ChamberMod.Skills
                 int edge = Logic.RangeEdge(ChamberKit.FlatDistance(_anchor.x - feet.x, _anchor.z - feet.z));
                 // A positive edge means the body stepped inside the range, a negative one that it
                 // left; 0 means no crossing this tick.
-                if (edge != 0) ChamberAudio.PlayAtBody(edge > 0 ? "in_range_teleport" : "out_range_teleport", body);
                 // The active icon follows the same crossing: off out of range, back on in range.
-                if (edge != 0) SetIconOverride(Logic.ShowActiveIcon);
+                if (edge != 0)
+                {
+                    ChamberAudio.PlayAtBody(edge > 0 ? "in_range_teleport" : "out_range_teleport", body);
+                    SetIconOverride(Logic.ShowActiveIcon);
+                }
             }
         }
 
