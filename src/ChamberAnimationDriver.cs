@@ -210,7 +210,7 @@ namespace ChamberMod
             }
             if (animator)
             {
-                if (ProceduralRunLean) RunLife();
+                if (ProceduralRunLean) ApplyRunLean();
 
                 AimSpine();
                 AimPistolArm();
@@ -241,7 +241,7 @@ namespace ChamberMod
             PoseArm(rShoulder, rElbow, rHand, -swing, right, forward, right, down);
         }
 
-        private void RunLife()
+        private void ApplyRunLean()
         {
             if (!spineBase || Time.deltaTime <= 0f)
             {
@@ -734,15 +734,15 @@ namespace ChamberMod
             // their throw.
             bool arriving = animator && animator.isActiveAndEnabled &&
                             animator.GetCurrentAnimatorStateInfo(0).shortNameHash == ArriveHash;
-            int cardLayer = layer >= 0 && animator && animator.isActiveAndEnabled ? animator.GetCurrentAnimatorStateInfo(layer).shortNameHash : 0;
-            float gestureTime = cardLayer != 0 ? animator.GetCurrentAnimatorStateInfo(layer).normalizedTime : 0f;
-            bool trapThrowing = cardLayer == TrapThrowHash;
-            bool anchorThrowing = cardLayer == AnchorThrowHash;
+            int gestureState = layer >= 0 && animator && animator.isActiveAndEnabled ? animator.GetCurrentAnimatorStateInfo(layer).shortNameHash : 0;
+            float gestureTime = gestureState != 0 ? animator.GetCurrentAnimatorStateInfo(layer).normalizedTime : 0f;
+            bool trapThrowing = gestureState == TrapThrowHash;
+            bool anchorThrowing = gestureState == AnchorThrowHash;
             // The trap card stays in hand for the first 15 percent of its throw gesture, the
             // anchor card for the first 7 percent, so the card leaves the hand partway into the
             // throw rather than on its first frame.
-            bool trapCard = cardLayer == TrapCardHash || (trapThrowing && gestureTime < 0.15f);
-            bool teleportCard = cardLayer == AnchorCardHash || (anchorThrowing && gestureTime < 0.07f);
+            bool trapCard = gestureState == TrapCardHash || (trapThrowing && gestureTime < 0.15f);
+            bool teleportCard = gestureState == AnchorCardHash || (anchorThrowing && gestureTime < 0.07f);
             if (this.trapCard && this.trapCard.activeSelf != trapCard)
             {
                 this.trapCard.SetActive(trapCard);

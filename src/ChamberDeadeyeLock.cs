@@ -60,10 +60,10 @@ namespace ChamberMod
             // a roaming item disable never picks Chamber's Deadeye
             WrapUnlocked(harmony, AccessTools.Method(typeof(RoamingItemDisableBehavior), "CanDisableItem"), nameof(RefuseRoam), log);
             // a steal never takes Chamber's Deadeye
-            var storedInventory = AccessTools.Inner(typeof(ItemStealController), "StolenInventoryInfo");
+            var stolenInventoryInfo = AccessTools.Inner(typeof(ItemStealController), "StolenInventoryInfo");
             // The steal method lives on a nested type, so a missing nested type logs a warning
             // instead of throwing.
-            WrapUnlocked(harmony, storedInventory != null ? AccessTools.Method(storedInventory, "StealItem") : null, nameof(RefuseSteal), log);
+            WrapUnlocked(harmony, stolenInventoryInfo != null ? AccessTools.Method(stolenInventoryInfo, "StealItem") : null, nameof(RefuseSteal), log);
             // and no negative grant removes it
             WrapUnlocked(harmony, AccessTools.Method(typeof(Inventory), nameof(Inventory.GiveItemPermanent), new[] { typeof(ItemIndex), typeof(int) }), nameof(GuardRemoval), log);
         }

@@ -233,10 +233,10 @@ namespace ChamberMod
             if (mesh == null || mesh.sharedMesh == null) return;
             var bounds = mesh.sharedMesh.bounds;
             // Picks the largest bounds axis as the barrel; ties resolve toward x, then y.
-            int away = bounds.size.x >= bounds.size.y && bounds.size.x >= bounds.size.z ? 0 : bounds.size.y >= bounds.size.z ? 1 : 2;
+            int along = bounds.size.x >= bounds.size.y && bounds.size.x >= bounds.size.z ? 0 : bounds.size.y >= bounds.size.z ? 1 : 2;
             var barrelSide = bounds.center;
             // The barrel end is taken on the side of that axis the mesh centre leans to.
-            barrelSide[away] = bounds.center[away] >= 0f ? bounds.max[away] : bounds.min[away];
+            barrelSide[along] = bounds.center[along] >= 0f ? bounds.max[along] : bounds.min[along];
             // RifleMuzzleTip where the model has it, else the barrel end of the grip mesh
             Vector3 origin = muzzleTip != null ? muzzleTip.position : rifleGrip.TransformPoint(barrelSide);
             Vector3 direction = Barrel();

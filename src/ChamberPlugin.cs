@@ -123,8 +123,8 @@ namespace ChamberMod
             characterBody.baseNameToken = BodyToken;
             characterBody.subtitleNameToken = SubtitleToken;
             characterBody.baseAttackSpeed *= 1.30f;
-            Sprite skillIcon = ChamberSkillIcons.Load("Portrait");
-            if (skillIcon) { skillIcon.texture.filterMode = FilterMode.Bilinear; characterBody.portraitIcon = skillIcon.texture; }
+            Sprite portrait = ChamberSkillIcons.Load("Portrait");
+            if (portrait) { portrait.texture.filterMode = FilterMode.Bilinear; characterBody.portraitIcon = portrait.texture; }
             bodyPrefab = clonedBody;
 
             GameObject clonedMaster = PrefabAPI.InstantiateClone(commandoMaster, "ChamberMaster", true);
@@ -280,18 +280,18 @@ namespace ChamberMod
             Logger.LogInfo($"[Chamber] ragdoll: {ragdollBones} parts");
             var chamberProbe = chamberModel.AddComponent<ChamberModelProbe>();
             chamberProbe.context = "body";
-            var chamberCommandoFS = oldModel.GetComponent<RoR2.FootstepHandler>();
-            if (chamberCommandoFS)
+            var commandoFootsteps = oldModel.GetComponent<RoR2.FootstepHandler>();
+            if (commandoFootsteps)
             {
                 var chamberFS = chamberModel.AddComponent<RoR2.FootstepHandler>();
-                chamberFS.baseFootstepString = chamberCommandoFS.baseFootstepString;
-                chamberFS.baseFootliftString = chamberCommandoFS.baseFootliftString;
-                chamberFS.sprintFootstepOverrideString = chamberCommandoFS.sprintFootstepOverrideString;
-                chamberFS.sprintFootliftOverrideString = chamberCommandoFS.sprintFootliftOverrideString;
-                chamberFS.enableFootstepDust = chamberCommandoFS.enableFootstepDust;
-                chamberFS.footstepDustPrefab = chamberCommandoFS.footstepDustPrefab;
+                chamberFS.baseFootstepString = commandoFootsteps.baseFootstepString;
+                chamberFS.baseFootliftString = commandoFootsteps.baseFootliftString;
+                chamberFS.sprintFootstepOverrideString = commandoFootsteps.sprintFootstepOverrideString;
+                chamberFS.sprintFootliftOverrideString = commandoFootsteps.sprintFootliftOverrideString;
+                chamberFS.enableFootstepDust = commandoFootsteps.enableFootstepDust;
+                chamberFS.footstepDustPrefab = commandoFootsteps.footstepDustPrefab;
             }
-            Logger.LogInfo("[Chamber] footsteps: " + (chamberCommandoFS ? $"'{chamberCommandoFS.baseFootstepString}'" : "Commando has no FootstepHandler"));
+            Logger.LogInfo("[Chamber] footsteps: " + (commandoFootsteps ? $"'{commandoFootsteps.baseFootstepString}'" : "Commando has no FootstepHandler"));
             // The Commando model is destroyed last, after its ChildLocator, FootstepHandler and
             // transforms have been read.
             UnityEngine.Object.DestroyImmediate(oldModel.gameObject);
@@ -601,14 +601,14 @@ namespace ChamberMod
             // the ground truth); her head is only the height reference.
             ChildLocator commandoLocator = commandoModel ? commandoModel.GetComponent<ChildLocator>() : null;
             float heightRatio = 1f;
-            Transform comChestTop = commandoLocator ? commandoLocator.FindChild("Head") : null, comRootRef = commandoLocator ? commandoLocator.FindChild("Root") : null;
+            Transform comHead = commandoLocator ? commandoLocator.FindChild("Head") : null, comRootRef = commandoLocator ? commandoLocator.FindChild("Root") : null;
             Transform chamberHead = FindBone(modelRoot, "Head"), chamberRoot = FindBone(modelRoot, "Root");
-            if (comChestTop && comRootRef && chamberHead && chamberRoot)
+            if (comHead && comRootRef && chamberHead && chamberRoot)
             {
                 // Height is measured along each model's up axis from root to head, so model
                 // rotation does not affect it. The 0.01 guard below keeps the ratio at 1 for a
                 // degenerate rig instead of dividing by near zero.
-                float comHeight = Vector3.Dot(comChestTop.position - comRootRef.position, commandoModel.up);
+                float comHeight = Vector3.Dot(comHead.position - comRootRef.position, commandoModel.up);
                 float chamHeight = Vector3.Dot(chamberHead.position - chamberRoot.position, modelRoot.up);
                 if (comHeight > 0.01f && chamHeight > 0.01f) heightRatio = chamHeight / comHeight;
             }
@@ -618,7 +618,7 @@ namespace ChamberMod
             // Midpoint of the eyes pulled 0.06 back, scaled to her height, is the head-center
             // reference. It is null when either eye or the head bone is missing, and the head
             // frames then keep their bone position.
-            Vector3? legacyHelmetOffset = (eyeL && eyeR && chamberHead)
+            Vector3? chamberHeadCenter = (eyeL && eyeR && chamberHead)
                 ? (Vector3?)((eyeL.position + eyeR.position) * 0.5f - modelRoot.forward * 0.060f * heightRatio) : null;
 
             ChildLocator childLocator = modelRoot.GetComponent<ChildLocator>();
@@ -673,8 +673,8 @@ namespace ChamberMod
                         if (name == "Head" || name == "HeadCenter")
                         {
                             // Head frames keep Commando's offset from its head center, scaled to her height.
-                            if (legacyHelmetOffset.HasValue)
-                                t.position = legacyHelmetOffset.Value + commandoToChamber * (comBone.position - comHeadLand.position) * heightRatio;
+                            if (chamberHeadCenter.HasValue)
+                                t.position = chamberHeadCenter.Value + commandoToChamber * (comBone.position - comHeadLand.position) * heightRatio;
                         }
                     }
                     // Fixed offsets in model space, applied after the Commando-based placement:

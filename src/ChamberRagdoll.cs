@@ -35,7 +35,7 @@ namespace ChamberMod
                     continue;
                 }
                 // radii are world sizes; the bone's lossyScale turns them into local ones
-                var upright = 1f / Mathf.Max(1e-6f, t.lossyScale.x);
+                var worldToLocal = 1f / Mathf.Max(1e-6f, t.lossyScale.x);
                 if (part.to != null && byName.TryGetValue(part.to, out var next))
                 {
                     var span = t.InverseTransformPoint(next.position);
@@ -44,7 +44,7 @@ namespace ChamberMod
                     // longest.
                     capsule.direction = Dominant(span);
                     capsule.center = span * 0.5f;
-                    capsule.radius = part.radius * upright;
+                    capsule.radius = part.radius * worldToLocal;
                     // Height includes both end caps, so adding one radius makes the capsule reach
                     // half a radius past each bone. Example: span 0.30 and radius 0.05 give height
                     // 0.35.
@@ -54,7 +54,7 @@ namespace ChamberMod
                 {
                     // the head's sphere is centred between the eyes when the rig has them
                     var sphere = t.gameObject.AddComponent<SphereCollider>();
-                    sphere.radius = part.radius * upright;
+                    sphere.radius = part.radius * worldToLocal;
                     if (part.to == null && byName.TryGetValue("L_Eyeball", out var leftEye) && byName.TryGetValue("R_Eyeball", out var rightEye))
                     {
                         sphere.center = t.InverseTransformPoint((leftEye.position + rightEye.position) * 0.5f);

@@ -211,10 +211,10 @@ namespace ChamberMod.Skills
                 {
                     return;
                 }
-                _fieldLoop = LoopStream.Open(wav, out var held);
+                _fieldLoop = LoopStream.Open(wav, out var result);
                 if (_fieldLoop == null)
                 {
-                    _log?.LogWarning($"[Chamber audio] waveOut failed for the field loop (MMRESULT {held})");
+                    _log?.LogWarning($"[Chamber audio] waveOut failed for the field loop (MMRESULT {result})");
                     // With the list empty, the hum isn't tried again until a new field starts, and
                     // later FieldEnded calls find nothing to remove.
                     Fields.Clear(); // do not retry the open every frame

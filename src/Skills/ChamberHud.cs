@@ -157,12 +157,12 @@ namespace ChamberMod.Skills
                 var cy = y + 0.5f;
                 // Left edge moves one pixel right per row, e.g. row 0 starts at x 0.5 and row 15
                 // at x 15.5, giving a parallelogram.
-                var taper = H * cy / H;
+                var left = H * cy / H;
                 var right = W - H + H * cy / H;
                 for (var x = 0; x < W; x++)
                 {
                     float cx = x + 0.5f,
-                        aa = Mathf.Clamp01(cx - taper + 0.5f) * Mathf.Clamp01(right - cx + 0.5f);
+                        aa = Mathf.Clamp01(cx - left + 0.5f) * Mathf.Clamp01(right - cx + 0.5f);
                     px[y * W + x] = new Color32(255, 255, 255, (byte)(aa * 255f));
                 }
             }

@@ -19,11 +19,11 @@ namespace ChamberMod.Skills
     {
         public override bool CanExecute(GenericSkill skillSlot)
         {
-            var lockedRecall = skillSlot
+            var rendezvousKit = skillSlot
                 ? skillSlot.GetComponent<ChamberRendezvousKit>()
                 : null;
             // A locked Rendezvous kit blocks every skill on this body, not only the recall.
-            if (lockedRecall && lockedRecall.Logic.Locked)
+            if (rendezvousKit && rendezvousKit.Logic.Locked)
                 return false;
 
             var ib = skillSlot && skillSlot.characterBody ? skillSlot.characterBody.inputBank : null;

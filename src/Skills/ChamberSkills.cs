@@ -238,14 +238,14 @@ namespace ChamberMod.Skills
                 true, true, false, new[] { "KEYWORD_WEAKPOINT", "CHAMBER_KEYWORD_SLOW" }, ChamberSkillIcons.Load("TourDeForce") ?? icons[3],
                 chamberDef: true, stockToConsume: 0);
             // Stackable buff registered with content and handed to ChamberTdfKit as its mark buff.
-            var fuelBuff = ScriptableObject.CreateInstance<BuffDef>();
-            fuelBuff.name = "bdChamberTdfStreak";
-            fuelBuff.canStack = true;
-            fuelBuff.isDebuff = false;
-            fuelBuff.buffColor = new Color(1f, 0.83f, 0.44f);
-            fuelBuff.iconSprite = ChamberSkillIcons.Load("TourDeForce") ?? icons[3];
-            ContentAddition.AddBuffDef(fuelBuff);
-            ChamberTdfKit.MarkBuff = fuelBuff;
+            var markBuff = ScriptableObject.CreateInstance<BuffDef>();
+            markBuff.name = "bdChamberTdfStreak";
+            markBuff.canStack = true;
+            markBuff.isDebuff = false;
+            markBuff.buffColor = new Color(1f, 0.83f, 0.44f);
+            markBuff.iconSprite = ChamberSkillIcons.Load("TourDeForce") ?? icons[3];
+            ContentAddition.AddBuffDef(markBuff);
+            ChamberTdfKit.MarkBuff = markBuff;
             // Zero cooldown and one stock.
             ChamberKitSkills.TdfShot = CreateSkill("TdfShot", typeof(FireTdfShot), "Weapon",
                 InterruptPriority.Skill, 0f, 1, true, true, true, new[] { "KEYWORD_WEAKPOINT" }, ChamberSkillIcons.Load("TourDeForce") ?? icons[3], chamberDef: true);

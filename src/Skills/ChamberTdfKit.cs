@@ -203,7 +203,6 @@ namespace ChamberMod.Skills
         {
             if (on == _scopeActive) return;
             var rail = RailScope();
-            var body = GetComponent<CharacterBody>();
             if (on && rail != null)
             {
                 // the overlay manager clones the scope prefab onto this body; its
@@ -242,14 +241,14 @@ namespace ChamberMod.Skills
                 camParams.RemoveParamsOverride(_scopeHandle, 0.2f);
             }
             _scopeActive = on;
-            var body2 = GetComponent<CharacterBody>();
-            var model = body2 && body2.modelLocator ? body2.modelLocator.modelTransform : null;
+            var body = GetComponent<CharacterBody>();
+            var model = body && body.modelLocator ? body.modelLocator.modelTransform : null;
             // the model is hidden while scoped
             var chamberModel = model ? model.GetComponent<CharacterModel>() : null;
             // Invisibility is a counter shared with other effects, so it is moved by one and never
             // set outright; the clamp keeps it from going below zero.
             if (chamberModel) chamberModel.invisibilityCount = Mathf.Max(0, chamberModel.invisibilityCount + (on ? 1 : -1));
-            ChamberKitEvents.RaiseScope(body2, on);
+            ChamberKitEvents.RaiseScope(body, on);
         }
 
         // The fov member's value and alpha are public fields, set through reflection
