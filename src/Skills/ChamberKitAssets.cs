@@ -57,8 +57,7 @@ namespace ChamberMod.Skills
             {
                 // The prefab's own local rotation is applied after the heading, so art authored
                 // with a tilt keeps it.
-                var go = GameObject.Instantiate(prefab, position, rotation * prefab.transform.localRotation);
-                return go;
+                return GameObject.Instantiate(prefab, position, rotation * prefab.transform.localRotation);
             }
             {
                 var go = GameObject.CreatePrimitive(fallbackShape);

@@ -280,7 +280,7 @@ namespace ChamberMod.Skills
         {
             SkillDef def = chamberDef ? ScriptableObject.CreateInstance<ChamberSkillDef>() : ScriptableObject.CreateInstance<SkillDef>();
             def.skillName = "Chamber" + name;
-            ((UnityEngine.Object)def).name = "Chamber" + name;
+            def.name = "Chamber" + name;
             // tokenSkill lets a second def reuse another def's name and description text while
             // keeping its own skillName and asset name.
             def.skillNameToken = ChamberSkillTokens.NameToken(tokenSkill ?? name);
@@ -314,7 +314,7 @@ namespace ChamberMod.Skills
         private static void SetFamily(GenericSkill slot, string familyName, SkillDef def)
         {
             var family = ScriptableObject.CreateInstance<SkillFamily>();
-            ((UnityEngine.Object)family).name = familyName;
+            family.name = familyName;
             family.variants = new[]
             {
                 new SkillFamily.Variant

@@ -140,7 +140,7 @@ namespace ChamberMod.Skills
                     if (locator && locator.primary && ChamberKitSkills.TdfShot)
                         locator.primary.SetSkillOverride(this, ChamberKitSkills.TdfShot, GenericSkill.SkillOverridePriority.Replacement);
                     // The logged count of 5 stays fixed, whatever the number of charges.
-                    ChamberSkills.Log?.LogInfo((object)"[Chamber skills] Tour De Force equipped, 5 shots");
+                    ChamberSkills.Log?.LogInfo("[Chamber skills] Tour De Force equipped, 5 shots");
                     ChamberKitEvents.RaiseEquipped(GetComponent<CharacterBody>());
                     break;
                 case TdfAction.ScopeOn: SetScope(true); break;
