@@ -224,7 +224,7 @@ namespace ChamberMod
 
             // Sprint arms only apply when the rifle is not equipped.
             bool sprinting = animator.GetBool(SprintHash) && (!hasRifle || !animator.GetBool(RifleHash));
-            armWeight = Mathf.MoveTowards(armWeight, sprinting ? 1f : 0f, Time.deltaTime / FadeSeconds);
+            armWeight = Mathf.MoveTowards(armWeight, sprinting ? 1f : 0f, Time.deltaTime / ArmFadeSeconds);
             if (armWeight <= 0f)
             {
                 return;
@@ -504,7 +504,7 @@ namespace ChamberMod
             bool wanted = body && body.inputBank && body.shouldAim && rShoulder && pistolGrip && pistolMuzzle &&
                 pistolGrip.gameObject.activeInHierarchy;
             armAimWeight = Mathf.MoveTowards(armAimWeight, wanted ? 1f : 0f,
-                Time.deltaTime / (wanted ? ArmFadeSeconds : ArmAimOut));
+                Time.deltaTime / (wanted ? ArmAimIn : ArmAimOut));
             StraightenPistolAtRest(body);
 
             if (armAimWeight <= 0f || !body || !body.inputBank || !pistolGrip || !pistolMuzzle)
@@ -639,7 +639,7 @@ namespace ChamberMod
             float flip = -KickFlipDegrees * envelope * armAimWeight;
             // The shoulder takes 11.5 times 0.6, about 6.9 degrees at peak, and the wrist 40
             // percent, about 4.6 degrees, both scaled by the envelope and arm weight.
-            rShoulder.rotation = Quaternion.AngleAxis(flip * KickLength, axis) * rShoulder.rotation;
+            rShoulder.rotation = Quaternion.AngleAxis(flip * 0.6f, axis) * rShoulder.rotation;
             rHand.rotation = Quaternion.AngleAxis(flip * 0.4f, axis) * rHand.rotation;
         }
 
@@ -741,8 +741,8 @@ namespace ChamberMod
             // The trap card stays in hand for the first 15 percent of its throw gesture, the
             // anchor card for the first 7 percent, so the card leaves the hand partway into the
             // throw rather than on its first frame.
-            bool trapCard = gestureState == TrapCardHash || (trapThrowing && gestureTime < 0.15f);
-            bool teleportCard = gestureState == AnchorCardHash || (anchorThrowing && gestureTime < 0.07f);
+            bool trapCard = gestureState == TrapCardHash || (trapThrowing && gestureTime < ChamberKit.TrapCardRelease);
+            bool teleportCard = gestureState == AnchorCardHash || (anchorThrowing && gestureTime < ChamberKit.AnchorCardRelease);
             if (this.trapCard && this.trapCard.activeSelf != trapCard)
             {
                 this.trapCard.SetActive(trapCard);

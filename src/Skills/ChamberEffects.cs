@@ -75,11 +75,11 @@ namespace ChamberMod.Skills
             ChamberTeleportFx.MercBlink(to);
             if (body)
             {
-                ChamberTeleportFx.HideModel(body, 0.25f);
+                ChamberTeleportFx.HideModel(body, ChamberTeleportFx.ArriveHiddenSeconds);
                 Transform model = body.modelLocator ? body.modelLocator.modelTransform : null;
                 ChamberAnim.TryPlay(
                     model ? model.GetComponent<Animator>() : null,
-                    "TeleportArrive", "TeleportArrive.playbackRate", 1.2f, 0.17777778f, 1f);
+                    "TeleportArrive", "TeleportArrive.playbackRate", 1.2f, ChamberAnim.TeleportArriveStart, 1f);
                 // The barrier is granted only on the server; clients show just the visuals.
                 if (NetworkServer.active)
                     ChamberTeleportBarrier.Grant(body);

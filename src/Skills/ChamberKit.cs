@@ -60,7 +60,7 @@ namespace ChamberMod.Skills
         /// <summary>
         /// Equal to AnchorRange, 121.5 m.
         /// </summary>
-        public const float TdfDistanceFar = 81f * 1.5f;  // 81 m at Chamber's scale
+        public const float TdfDistanceFar = 81f * WorldScale;  // 81 m at Chamber's scale
         public const float TdfDistanceFarBonus = 1.0f;   // x base spread, over the distance range
         public const float TdfDistanceBeyondRate = 0.25f; // further growth per extra distance range
         public const float TdfScopeFov = 24f;

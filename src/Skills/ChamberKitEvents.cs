@@ -144,7 +144,7 @@ namespace ChamberMod.Skills
                     case ChamberNetKind.TrapDetonated:
                         // Detonation removes the view after a 2 s delay; a plain removal is
                         // immediate.
-                        ChamberTrapView.Remove(e.Value, 2f);
+                        ChamberTrapView.Remove(e.Value, ChamberKit.TrapPostActivationLife);
                         TrapDetonated?.Invoke(body, e.A);
                         break;
                     case ChamberNetKind.TrapRemoved:

@@ -37,7 +37,7 @@ namespace ChamberMod.Skills
                 // Feedback only on the press frame and only with enough stock, so a held key or an
                 // empty charge gives no "too far".
                 if (ib.skill2.justPressed && skillSlot.stock >= requiredStock)
-                    ChamberHud.TooFar(skillSlot.characterBody, ib.GetAimRay(), 36f);
+                    ChamberHud.TooFar(skillSlot.characterBody, ib.GetAimRay(), ChamberKit.TrapPlacementRange);
                 return false;
             }
 
@@ -120,7 +120,7 @@ namespace ChamberMod.Skills
                             inflictor = gameObject,
                             damage = dmg,
                             crit = false,
-                            procCoefficient = 0.5f,
+                            procCoefficient = ChamberKit.FieldProcCoefficient,
                             position = body.corePosition,
                             force = Vector3.zero,
                             damageColorIndex = DamageColorIndex.Default,

@@ -65,7 +65,7 @@ namespace ChamberMod.Skills
             // 243 is twice the 121.5 wall radius, so the fallback disc matches the ring's size.
             float diameter = 243f;
             // Falls back to a flat disc when no wall ring is built.
-            _ringObject = ChamberFieldFx.Wall(ChamberKitAssets.SourceMaterial("ChamberRangeRing"), feet, 121.5f, 2.5f, new Color(1f, 0.83f, 0.44f, 0.45f))
+            _ringObject = ChamberFieldFx.Wall(ChamberKitAssets.SourceMaterial("ChamberRangeRing"), feet, ChamberKit.AnchorRange, 2.5f, new Color(1f, 0.83f, 0.44f, 0.45f))
                 ?? ChamberKitAssets.Spawn("ChamberRangeRing", feet, Quaternion.identity, new Vector3(diameter, 0.05f, diameter), PrimitiveType.Cylinder, new Color(1f, 0.83f, 0.44f, 0.25f));
             SetIconOverride(true);
         }

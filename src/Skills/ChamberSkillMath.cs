@@ -160,7 +160,7 @@ namespace ChamberMod.Skills
             {
                 // Headhunter's floor is lowered to 0.4 because its ratio is about 0.43.
                 Name = "Headhunter", Slot = Slot.Primary,
-                DamageCoefficient = HeadhunterDamageCoefficient, ProcCoefficient = 1f,
+                DamageCoefficient = HeadhunterDamageCoefficient, ProcCoefficient = HeadhunterProcCoefficient,
                 BaseDuration = HeadhunterBaseDuration, Cooldown = 0f, MaxStock = 1,
                 ReferenceSkill = "Commando FirePistol2",
                 ReferenceCoefficient = 1f, ReferenceDurationOrCooldown = 0.15f, ReferenceStock = 1,
@@ -203,9 +203,9 @@ namespace ChamberMod.Skills
                 // Each kit spec needs a non-zero reference coefficient and cooldown, because
                 // ValidateKit divides by them without checking.
                 Name = "TourDeForceKit", Slot = Slot.Special,
-                DamageCoefficient = 19f, ProcCoefficient = 1f,
+                DamageCoefficient = ChamberKit.TdfDamageCoefficient, ProcCoefficient = 1f,
                 BaseDuration = ChamberKit.TdfShotInterval,
-                Cooldown = 20f, MaxStock = 5,
+                Cooldown = ChamberKit.TdfCooldown, MaxStock = ChamberKit.TdfAmmo,
                 ReferenceSkill = "Huntress FireArrowSnipe x3",
                 ReferenceCoefficient = 27f, ReferenceDurationOrCooldown = 12f, ReferenceStock = 1,
                 MaxRatio = 2.25f
@@ -213,7 +213,7 @@ namespace ChamberMod.Skills
             new SkillSpec
             {
                 Name = "TrademarkKit", Slot = Slot.Secondary,
-                DamageCoefficient = 10.200001f, ProcCoefficient = 0.5f,
+                DamageCoefficient = 10.200001f, ProcCoefficient = ChamberKit.FieldProcCoefficient,
                 BaseDuration = 0.9f, Cooldown = 8f, MaxStock = 2,
                 ReferenceSkill = "Engi FireMines", ReferenceCoefficient = 3f,
                 ReferenceDurationOrCooldown = 8f, ReferenceStock = 4,

@@ -105,11 +105,11 @@ namespace ChamberMod.Skills
                 if (kit) InstallKitSkills(icons);
                 else
                 {
-                    Trademark = CreateSkill("Trademark", typeof(ThrowTrademark), "Weapon", InterruptPriority.Skill, 8f, 1,
+                    Trademark = CreateSkill("Trademark", typeof(ThrowTrademark), "Weapon", InterruptPriority.Skill, ChamberSkillMath.TrademarkCooldown, ChamberSkillMath.TrademarkMaxStock,
                         true, true, true, new[] { "CHAMBER_KEYWORD_SLOW" }, icons[1]);
-                    Rendezvous = CreateSkill("Rendezvous", typeof(RendezvousState), "Body", InterruptPriority.PrioritySkill, 7f, 1,
+                    Rendezvous = CreateSkill("Rendezvous", typeof(RendezvousState), "Body", InterruptPriority.PrioritySkill, ChamberSkillMath.RendezvousCooldown, 1,
                         false, true, false, new string[0], icons[2]);
-                    TourDeForce = CreateSkill("TourDeForce", typeof(FireTourDeForce), "Weapon", InterruptPriority.Skill, 8f, 1,
+                    TourDeForce = CreateSkill("TourDeForce", typeof(FireTourDeForce), "Weapon", InterruptPriority.Skill, ChamberSkillMath.TourDeForceCooldown, ChamberSkillMath.TourDeForceMaxStock,
                         true, true, true, new[] { "KEYWORD_WEAKPOINT", "CHAMBER_KEYWORD_SLOW" }, icons[3]);
                 }
 
@@ -219,11 +219,11 @@ namespace ChamberMod.Skills
             // Runs on the dedicated utility machine rather than "Body", so it does not share a
             // machine with the body's own states.
             ChamberKitSkills.Rendezvous = CreateSkill("RendezvousKit", typeof(RendezvousKitState), ChamberSkills.UtilityMachine,
-                InterruptPriority.PrioritySkill, 12f, 1,
+                InterruptPriority.PrioritySkill, ChamberKit.RendezvousCooldown, 1,
                 false, true, false, new string[0], ChamberSkillIcons.Load("Rendezvous") ?? icons[2], chamberDef: true);
             // Second def, same state, sharing the "RendezvousKit" tokens with a tinted icon.
             ChamberKitSkills.RendezvousActive = CreateSkill("RendezvousKitActive", typeof(RendezvousKitState), ChamberSkills.UtilityMachine,
-                InterruptPriority.PrioritySkill, 12f, 1,
+                InterruptPriority.PrioritySkill, ChamberKit.RendezvousCooldown, 1,
                 false, true, false, new string[0],
                 ChamberSkillIcons.LoadTinted("Rendezvous", 255, 212, 112) ?? ChamberSkillIcons.Load("Rendezvous") ?? icons[2],
                 chamberDef: true, tokenSkill: "RendezvousKit");
@@ -234,7 +234,7 @@ namespace ChamberMod.Skills
 
             // With stockToConsume 0, activating this def spends no charge.
             ChamberKitSkills.TourDeForce = CreateSkill("TourDeForceKit", typeof(TdfPressR), "Weapon",
-                InterruptPriority.Skill, 20f, 1,
+                InterruptPriority.Skill, ChamberKit.TdfCooldown, 1,
                 true, true, false, new[] { "KEYWORD_WEAKPOINT", "CHAMBER_KEYWORD_SLOW" }, ChamberSkillIcons.Load("TourDeForce") ?? icons[3],
                 chamberDef: true, stockToConsume: 0);
             // Stackable buff registered with content and handed to ChamberTdfKit as its mark buff.

@@ -75,11 +75,11 @@ namespace ChamberMod.Skills
             // Called by every live view each frame.
             ChamberFieldFx.Tick();
             _age += Time.deltaTime;
-            if (_fade && _age > 6f)
+            if (_fade && _age > ChamberKit.FieldDuration)
             {
                 // Linear fade over the last second, e.g. age 6.5 s gives half brightness; alpha is
                 // scaled too.
-                var a = 1f - Mathf.Clamp01((_age - 6f) / 1f);
+                var a = 1f - Mathf.Clamp01((_age - ChamberKit.FieldDuration) / ChamberKit.FieldFadeOut);
                 _fade.color = new Color(_fadeColor.r * a, _fadeColor.g * a, _fadeColor.b * a, _fadeColor.a * a);
                 _fade.SetColor("_EmissionColor", _fadeEmission * a);
             }

@@ -227,7 +227,7 @@ namespace ChamberMod.Skills
             if (on)
             {
                 var data = rail != null && rail.cameraParams ? rail.cameraParams.data
-                                                             : WithFov(camParams.cameraParams.data, 24f);
+                                                             : WithFov(camParams.cameraParams.data, ChamberKit.TdfScopeFov);
                 _scopeHandle = camParams.AddParamsOverride(new CameraTargetParams.CameraParamsOverrideRequest
                 {
                     cameraParamsData = data,

@@ -21,8 +21,8 @@ namespace ChamberMod.Skills
             ChamberTeleportBarrier barrier = body.GetComponent<ChamberTeleportBarrier>() ?? body.gameObject.AddComponent<ChamberTeleportBarrier>();
             barrier._health = health;
             // Example: with a full barrier of 200, the grant is 20.
-            barrier._granted = health.fullBarrier * 0.1f;
-            barrier._left = 3f;
+            barrier._granted = health.fullBarrier * ChamberKit.TeleportBarrierFraction;
+            barrier._left = ChamberKit.TeleportBarrierTime;
             health.AddBarrier(barrier._granted);
         }
 

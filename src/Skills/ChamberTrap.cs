@@ -33,7 +33,7 @@ namespace ChamberMod.Skills
             mine.RemoveAll(t => !t);
             // At the cap the oldest trap bursts instead of vanishing, and Detonate removes it from
             // this list, so the count stays at 30 after the Add.
-            if (mine.Count >= 30) mine[0].Detonate();
+            if (mine.Count >= ChamberKit.MaxTraps) mine[0].Detonate();
 
             GameObject go = new GameObject("ChamberTrap");
             go.transform.position = position;
@@ -45,7 +45,7 @@ namespace ChamberMod.Skills
             trap._id = ++_nextId;
             Vector3 facing = owner.characterDirection ? owner.characterDirection.forward : owner.transform.forward;
             mine.Add(trap);
-            ChamberSkills.Log?.LogInfo($"[Chamber skills] Trademark placed at {position} ({mine.Count}/{30})");
+            ChamberSkills.Log?.LogInfo($"[Chamber skills] Trademark placed at {position} ({mine.Count}/{ChamberKit.MaxTraps})");
             ChamberKitEvents.RaiseTrapPlaced(owner, trap._id, position, facing);
             return trap;
         }
@@ -58,7 +58,7 @@ namespace ChamberMod.Skills
                 // Once done the trap no longer steps its logic; it only waits 2s so the echo can
                 // finish before the object goes.
                 _doneAge += Time.fixedDeltaTime;
-                if (_doneAge >= 2f) Destroy(gameObject);
+                if (_doneAge >= ChamberKit.TrapPostActivationLife) Destroy(gameObject);
                 return;
             }
             // Owner gone: the trap is removed without a burst, and the echo is told to drop it.

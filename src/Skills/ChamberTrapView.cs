@@ -63,7 +63,7 @@ namespace ChamberMod.Skills
         {
             _age += Time.deltaTime;
             // Moves out of Deploying on its own after 2/3s, since no event reports arming.
-            if (_look && _look.Phase == TrapLogic.Phase.Deploying && _age >= 2f / 3f) _look.Phase = TrapLogic.Phase.Armed;
+            if (_look && _look.Phase == TrapLogic.Phase.Deploying && _age >= ChamberKit.TrapArmTime) _look.Phase = TrapLogic.Phase.Armed;
         }
     }
 }

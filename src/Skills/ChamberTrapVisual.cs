@@ -55,7 +55,7 @@ namespace ChamberMod.Skills
             switch (Phase)
             {
                 case TrapLogic.Phase.Arming:
-                    _yaw += TrapAnim.ArmingSpinSpeed(_age, 2f / 3f) * dt;
+                    _yaw += TrapAnim.ArmingSpinSpeed(_age, ChamberKit.TrapArmTime) * dt;
                     // Resets the scan so the sweep after arming starts from its beginning.
                     _scanTime = 0f;
                     break;

@@ -52,7 +52,7 @@ namespace ChamberMod.Skills
                 _streaks.Clear();
                 _idle = 0;
                 // firing is off during the equip time
-                _cooldown = 0.6f;
+                _cooldown = ChamberKit.TdfEquipTime;
                 return TdfAction.Equip;
             }
             // Scope presses never reload or reset the idle timer.

@@ -13,7 +13,7 @@ namespace ChamberMod.Skills.States {
 public class FireTdfShot : FireTourDeForce {
     public FireTdfShot() {
         baseDuration = ChamberKit.TdfShotInterval;
-        damageCoefficient = 5f;
+        damageCoefficient = ChamberKit.TdfBaseCoefficient;
     }
     /// <summary>
     /// Only weak-point hits on a body with a health component count toward the kit's
@@ -28,7 +28,7 @@ public class FireTdfShot : FireTourDeForce {
         kit.Mark(body, hits);
         // Divides by the constructor's coefficient of 5 so the final damage equals
         // ChamberKit.TdfShotCoefficient(hits); e.g. a coefficient of 10 gives a multiplier of 2.
-        return ChamberKit.TdfShotCoefficient(hits) / 5f;
+        return ChamberKit.TdfShotCoefficient(hits) / ChamberKit.TdfBaseCoefficient;
     }
     public override void OnEnter() {
         if (isAuthority) {
@@ -44,8 +44,8 @@ public class FireTdfShot : FireTourDeForce {
             // Unscoped shots get a random cone of roughly 3.3 to 11.7 degrees, which
             // ModifyBulletAttack turns into one fixed direction.
             if (!kit.Logic.Scoped) {
-                minSpread = 3.3333333f;
-                maxSpread = 11.666667f;
+                minSpread = ChamberKit.TdfHipSpreadMin;
+                maxSpread = ChamberKit.TdfHipSpreadMax;
             }
             // Scoped recoil is cut to a fifth of the normal amplitude.
             if (kit.Logic.Scoped) {
@@ -191,18 +191,18 @@ internal static class ChamberAim {
 
 public class FireHeadhunter : GenericBulletBaseState {
     public FireHeadhunter() {
-        baseDuration = 0.52800006f;
-        damageCoefficient = 1.5f;
-        procCoefficient = 1f;
-        force = 400f;
-        maxDistance = 300f;
+        baseDuration = ChamberSkillMath.HeadhunterBaseDuration;
+        damageCoefficient = ChamberSkillMath.HeadhunterDamageCoefficient;
+        procCoefficient = ChamberSkillMath.HeadhunterProcCoefficient;
+        force = ChamberSkillMath.HeadhunterForce;
+        maxDistance = ChamberSkillMath.HeadhunterMaxDistance;
         bulletCount = 1;
         bulletRadius = 0.1f;
         useSmartCollision = true;
         minSpread = 0f;
         maxSpread = 0f;
-        spreadBloomValue = 0.4f;
-        recoilAmplitudeY = 1.5f;
+        spreadBloomValue = ChamberSkillMath.HeadhunterSpreadBloom;
+        recoilAmplitudeY = ChamberSkillMath.HeadhunterRecoil;
         recoilAmplitudeX = 0.5f;
         muzzleName = ChamberAnim.HeadhunterMuzzle;
         fireSoundString = ChamberAnim.HeadhunterSound;
@@ -239,10 +239,10 @@ public class FireTourDeForce : GenericBulletBaseState {
     private static GameObject _tdfRound;
 
     public FireTourDeForce() {
-        baseDuration = 0.8f;
-        damageCoefficient = 16f;
-        procCoefficient = 1.5f;
-        force = 3000f;
+        baseDuration = ChamberSkillMath.TourDeForceBaseDuration;
+        damageCoefficient = ChamberSkillMath.TourDeForceDamageCoefficient;
+        procCoefficient = ChamberSkillMath.TourDeForceProcCoefficient;
+        force = ChamberSkillMath.TourDeForceForce;
         maxDistance = 1000f;
         bulletCount = 1;
         bulletRadius = 0.2f;
@@ -250,7 +250,7 @@ public class FireTourDeForce : GenericBulletBaseState {
         minSpread = 0f;
         maxSpread = 0f;
         spreadBloomValue = 0f;
-        recoilAmplitudeY = 5f;
+        recoilAmplitudeY = ChamberSkillMath.TourDeForceRecoil;
         recoilAmplitudeX = 1f;
         muzzleName = ChamberAnim.TourDeForceMuzzle;
         fireSoundString = ChamberAnim.TourDeForceSound;
@@ -340,7 +340,7 @@ public class FireTourDeForce : GenericBulletBaseState {
         info.damage *= HitMultiplier(hit.hitHurtBox, hit.isSniperHit);
         // Each hit lowers the damage left in the attack by 25%, so the next enemy pierced takes
         // 75% of the previous base, e.g. 100, 75, 56.25.
-        attack.damage *= 0.75f;
+        attack.damage *= ChamberSkillMath.TourDeForcePierceFalloff;
     }
 }
 
@@ -349,7 +349,7 @@ public class ThrowTrademark : BaseSkillState {
     public override void OnEnter() {
         base.OnEnter();
         // Throw lasts 0.3 s divided by attack speed, e.g. 0.15 s at double attack speed.
-        _duration = 0.3f / attackSpeedStat;
+        _duration = ChamberSkillMath.TrademarkBaseDuration / attackSpeedStat;
         Ray aimRay = GetAimRay();
         StartAimMode(aimRay, 2f, false);
         Util.PlaySound(ChamberAnim.TrademarkSound, gameObject);
@@ -363,8 +363,8 @@ public class ThrowTrademark : BaseSkillState {
                 position = muzzle ? muzzle.position : aimRay.origin,
                 rotation = Util.QuaternionSafeLookRotation(aimRay.direction),
                 owner = gameObject,
-                damage = damageStat * 2.5f,
-                force = 0f,
+                damage = damageStat * ChamberSkillMath.TrademarkDamageCoefficient,
+                force = ChamberSkillMath.TrademarkThrowForce,
                 crit = RollCrit(),
                 damageTypeOverride = (DamageTypeCombo)DamageSource.Secondary
             });
@@ -381,7 +381,7 @@ public class RendezvousState : BaseSkillState {
     private float _duration;
     public override void OnEnter() {
         base.OnEnter();
-        _duration = 0.2f;
+        _duration = ChamberSkillMath.RendezvousBaseDuration;
         if (!isAuthority || !characterBody) return;
         var anchor = GetComponent<ChamberRendezvousAnchor>();
         // The anchor component is added on first use and stays on the body.
@@ -390,7 +390,7 @@ public class RendezvousState : BaseSkillState {
         float distance = anchor.DistanceFrom(feet);
         // Teleports only if an anchor exists within 40 m; otherwise this press places a new anchor
         // where the character stands.
-        if (ChamberSkillMath.DecideRendezvous(anchor.HasAnchor, distance, 40f) == ChamberSkillMath.RendezvousAction.Teleport) {
+        if (ChamberSkillMath.DecideRendezvous(anchor.HasAnchor, distance, ChamberSkillMath.RendezvousRange) == ChamberSkillMath.RendezvousAction.Teleport) {
             if (EntityStates.Huntress.BlinkState.blinkPrefab)
                 EffectManager.SimpleEffect(EntityStates.Huntress.BlinkState.blinkPrefab, characterBody.corePosition, Quaternion.identity, true);
             TeleportHelper.TeleportBody(characterBody, anchor.Position, false);

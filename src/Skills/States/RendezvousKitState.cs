@@ -44,7 +44,7 @@ namespace ChamberMod.Skills.States {
             bool aimedOk = kit.Logic.HasAnchor || kit.Logic.Locked || AimedFloor(out aimed);
             if (!aimedOk) {
                 // No ground in range: show the too-far hint and refund.
-                ChamberHud.TooFar(characterBody, GetAimRay(), 61.2f);
+                ChamberHud.TooFar(characterBody, GetAimRay(), ChamberKit.AnchorPlacementRange);
                 activatorSkillSlot?.AddOneStock();
                 ChamberSkills.Log?.LogInfo("[Chamber skills] Rendezvous: no ground within range, refunded");
                 return;
@@ -63,7 +63,7 @@ namespace ChamberMod.Skills.States {
                     // Placing does not use up the charge; the stock is refunded so the later
                     // teleport can spend it.
                     activatorSkillSlot?.AddOneStock();
-                    _duration = 0.9f;
+                    _duration = ChamberKit.AnchorPlaceTime;
                     _throwCard = true;
                     PlayCardThrow();
                     ChamberSkills.Log?.LogInfo(
@@ -84,7 +84,7 @@ namespace ChamberMod.Skills.States {
                         activatorSkillSlot.rechargeStopwatch = 0f;
                     }
                     ChamberKitEvents.RaiseTeleported(characterBody, from, kit.AnchorPosition + Vector3.up * footDrop);
-                    _duration = 1.2f;
+                    _duration = ChamberKit.TeleportLockout;
                     _lock = true;
                     Util.PlaySound("Play_huntress_shift_mini_blink", gameObject);
                     ChamberSkills.Log?.LogInfo(
@@ -104,7 +104,7 @@ namespace ChamberMod.Skills.States {
         private void PlayCardThrow() {
             Util.PlaySound("Play_huntress_shift_mini_blink", gameObject);
             ChamberAnim.PlayCardThenThrow(
-                GetModelAnimator(), "AnchorCard", "AnchorCard.playbackRate", 1f, "PlaceAnchor.playbackRate", "PlaceE", 0.4f, 0.5f);
+                GetModelAnimator(), "AnchorCard", "AnchorCard.playbackRate", 1f, "PlaceAnchor.playbackRate", "PlaceE", ChamberKit.CardDrawTime, ChamberKit.CardThrowTime);
         }
 
         public override void OnSerialize(NetworkWriter writer) {
@@ -120,7 +120,7 @@ namespace ChamberMod.Skills.States {
         private bool AimedFloor(out Vector3 floor) {
             floor = default;
             var aim = GetAimRay();
-            float range = 61.2f;
+            float range = ChamberKit.AnchorPlacementRange;
             Vector3 look = Physics.Raycast(aim, out var wall, range, LayerIndex.world.mask)
                 ? wall.point + wall.normal * 0.1f : aim.GetPoint(range);
             if (!Physics.Raycast(look + Vector3.up * 0.5f, Vector3.down, out var floorHit, 6f, LayerIndex.world.mask))
@@ -142,13 +142,13 @@ namespace ChamberMod.Skills.States {
                 var kit = GetComponent<ChamberRendezvousKit>();
                 // An anchor that disappeared mid-hold ends the state at once.
                 if (!kit || !kit.Logic.HasAnchor) { _holding = false; _duration = 0f; }
-                else if (fixedAge >= 1.5f) {
+                else if (fixedAge >= ChamberKit.RecallHoldTime) {
                     _holding = false;
                     kit.ClearWithoutTeleport();
                     activatorSkillSlot?.Reset();
                     ChamberAudio.PlayAtBody("anchor_place", characterBody);
                     ChamberAnim.TryPlay(GetModelAnimator(), "RecallAnchor",
-                        "RecallAnchor.playbackRate", 0.7f, 0f, 1f);
+                        "RecallAnchor.playbackRate", ChamberKit.RecallAnimTime, 0f, 1f);
                     ChamberSkills.Log?.LogInfo("[Chamber skills] Rendezvous anchor recalled");
                     // Leave shortly after, letting the recall animation start.
                     _duration = fixedAge + 0.1f;

@@ -25,7 +25,7 @@ namespace ChamberMod.Skills.States {
             kit.ApplyAction(action);
             _action = action;
             // Equip holds the state for its 0.6 s animation; other actions end after 0.1 s.
-            if (action == TdfAction.Equip) _duration = 0.6f;
+            if (action == TdfAction.Equip) _duration = ChamberKit.TdfEquipTime;
             PlayAnimation();
             ChamberSkills.Log?.LogInfo(
                 $"[Chamber skills] Tour De Force: {action}, ammo {kit.Logic.Ammo}, " +
@@ -36,7 +36,7 @@ namespace ChamberMod.Skills.States {
         private void PlayAnimation() {
             switch (_action) {
                 case TdfAction.Equip:
-                    ChamberAnim.TryPlay(GetModelAnimator(), "EquipRifle", "EquipRifle.playbackRate", 0.6f, 0f, 1f);
+                    ChamberAnim.TryPlay(GetModelAnimator(), "EquipRifle", "EquipRifle.playbackRate", ChamberKit.TdfEquipTime, 0f, 1f);
                     break;
                 case TdfAction.ScopeOn:
                     ChamberAnim.TryPlay(GetModelAnimator(), "ScopeIn", "ScopeIn.playbackRate", 0.25f, 0f, 1f);

@@ -30,7 +30,7 @@ namespace ChamberMod.Skills.States {
                 // speed.
                 _throwAt = 0.47500002f / att;
                 _duration = 0.9f / att;
-                ChamberAnim.PlayCardThenThrow(GetModelAnimator(), "TrapCard", "TrapCard.playbackRate", 0.42f, "ThrowTrademark.playbackRate", "Place4", 0.4f / att, 0.5f / att);
+                ChamberAnim.PlayCardThenThrow(GetModelAnimator(), "TrapCard", "TrapCard.playbackRate", ChamberKit.TrapCardEnd, "ThrowTrademark.playbackRate", "Place4", ChamberKit.CardDrawTime / att, ChamberKit.CardThrowTime / att);
             }
         }
 
@@ -70,7 +70,7 @@ namespace ChamberMod.Skills.States {
             spot = default;
             // The crosshair may aim at creatures. Stop only at world
             // geometry, and let the 4 m downward ray find the ground.
-            if (Physics.Raycast(aim, out var wall, 36f, LayerIndex.world.mask)
+            if (Physics.Raycast(aim, out var wall, ChamberKit.TrapPlacementRange, LayerIndex.world.mask)
                 && Physics.Raycast(wall.point + wall.normal * 0.1f, Vector3.down, out var floor,
                         4f, LayerIndex.world.mask)) {
                 // Lifted 5 cm so the trap does not sit inside the floor.
