@@ -353,12 +353,12 @@ namespace ChamberMod
             {
                 return;
             }
-            int layer = animator.GetLayerIndex("UpperBody");
+            int upperBodyLayer = animator.GetLayerIndex("UpperBody");
             // Waits until the upper body has settled in RifleIdle at least 20 percent in, so the
             // correction is measured from the idle pose and not from a transition.
-            if (layer < 0 || animator.IsInTransition(layer) ||
-                !animator.GetCurrentAnimatorStateInfo(layer).IsName("RifleIdle") ||
-                animator.GetCurrentAnimatorStateInfo(layer).normalizedTime < 0.2f)
+            if (upperBodyLayer < 0 || animator.IsInTransition(upperBodyLayer) ||
+                !animator.GetCurrentAnimatorStateInfo(upperBodyLayer).IsName("RifleIdle") ||
+                animator.GetCurrentAnimatorStateInfo(upperBodyLayer).normalizedTime < 0.2f)
             {
                 return;
             }

@@ -113,7 +113,7 @@ namespace ChamberMod.Skills
         /// Pct(TdfMax) renders it as "1900%". Because it is a property rather than a field, it is
         /// evaluated on every read and has no initialisation-order dependence.
         /// </summary>
-        static float TdfMax => 19f;
+        static float TdfMax => ChamberKit.TdfDamageCoefficient;
 
         // An intro, then gameplay tips joined with "< ! >" markers. The outro is a separate line.
         const string MainColor = "#CCD3E0";
